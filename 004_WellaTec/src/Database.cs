@@ -1,0 +1,127 @@
+using System;
+using System.IO;
+
+using System.Data;
+using System.Data.SqlServerCe;
+using Microsoft.Win32;
+
+namespace WellaTec
+{
+ class Database
+ {
+    public static string DefaultName =    "torsalio.sdf";
+    private static string DefaultDir1 =   @"\Storage Card\Program Files\TorsaLio";
+    private static string DefaultDir2 =   @"\Program Files\TorsaLio";
+    private static string Password =      "DATABASE_PASSWORD_PLACEHOLDER";
+    private static string Template =      "temp.dat";
+    public static string DataSource =     String.Empty;
+    public static string ConnString =     String.Empty;
+
+    public static bool Connect()
+    {
+     DataSource = Registry.GetString(Registry.RootKey.LocalMachine, App.RegKey, "DataSource");
+
+     if (DataSource != string.Empty)
+     {
+      if (Connect(DataSource))
+      {
+       ConnString = "Data Source='" + DataSource + "'; Password='" + Password + "';";
+       return true;
+      }
+      else
+      {
+       if (File.Exists(DataSource))
+       {
+        if (Connect(DataSource))
+        {
+         ConnString = "Data Source='" + DataSource + "'; Password='" + Password + "';";
+         return true;
+        }
+        else
+        {
+         if (Create(DataSource, true)) return true;
+         else return CreateNew();
+        }
+       }
+       else
+       {
+        if (Create(DataSource, true)) return true;
+        else return CreateNew();
+       }
+      }
+     }
+     else return CreateNew();
+    }
+
+    private static bool CreateNew()
+    {
+     if (Directory.Exists(@"\Storage Card"))
+     {
+      if (!Directory.Exists(DefaultDir1))
+      {
+       Directory.CreateDirectory(DefaultDir1);
+      }
+
+      if (Create((DefaultDir1 + "\\" + DefaultName), false)) return true;
+      else return Create((DefaultDir1 + "\\" + DefaultName), true);
+     }
+     else
+     {
+      if (!Directory.Exists(DefaultDir2))
+      {
+       Directory.CreateDirectory(DefaultDir2);
+      }
+
+      if (Create((DefaultDir2 + "\\" + DefaultName), false)) return true;
+      else return Create((DefaultDir2 + "\\" + DefaultName), true);
+     }
+    }
+
+    public static bool Create(string file, bool overwrite)
+    {
+     try
+     {
+      if ((overwrite==true) || (!System.IO.File.Exists(file)))
+      {
+       System.IO.File.Copy((App.Path + "\\" + Template), file, true);
+      }
+
+      return Attach(file);
+     }
+     catch
+     {
+      return false;
+     }
+    }
+
+    public static bool Attach(string file)
+    {
+     if (Connect(file))
+     {
+      DataSource = file;
+      ConnString = "Data Source='" + DataSource + "'; Password='" + Password + "';";
+      Registry.SetString(Registry.RootKey.LocalMachine, App.RegKey, "DataSource", DataSource);
+
+      return true;
+     }
+
+     return false;
+    }
+
+    private static bool Connect(string file)
+    {
+     SqlCeConnection connX = new SqlCeConnection("Data Source='" + file + "'; Password='" + Password + "';");
+     try
+     {
+      connX.Open();
+      connX.Close();
+
+      return true;
+     }
+     catch
+     {
+      return false;
+     }
+    }
+ }
+}
