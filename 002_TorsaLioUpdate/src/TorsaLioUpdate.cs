@@ -85,7 +85,7 @@ namespace TorsaLioUpdate
 			try
 			{
 				string sRespond = Utility.Decrypt(objReg.EndUpdateVersion_Process(ar), 3);
-				this.Invoke(new EventHandler(ShowMessage), new object[] {sRespond});
+				this.Invoke(new EventHandler(ShowMessage), new object[] {sRespond, EventArgs.Empty});
 			}
 			catch
 			{
@@ -236,7 +236,7 @@ namespace TorsaLioUpdate
 
 		private void PerformUpdates()
 		{
-			this.Invoke(new EventHandler(ShowLabelMessage), new object[] {"Downloading updates..."});
+			this.Invoke(new EventHandler(ShowLabelMessage), new object[] {"Downloading updates...", EventArgs.Empty});
 
 			// Create folder to store update file
 			if(Directory.Exists(sPath))
@@ -270,17 +270,17 @@ namespace TorsaLioUpdate
 
 				// Update progress bar
 				iProgBarValue += iRatio;
-				this.Invoke(new EventHandler(UpdateProgressBarValue), new object[] {iProgBarValue});			
+				this.Invoke(new EventHandler(UpdateProgressBarValue), new object[] {iProgBarValue, EventArgs.Empty});			
 			}
 			
-			this.Invoke(new EventHandler(UpdateProgressBarValue), new object[] {"100"});			
+			this.Invoke(new EventHandler(UpdateProgressBarValue), new object[] {"100", EventArgs.Empty});			
 
 			if(bDownload)
 			{
 				// Start our installations
 				// Reset progress bar
 				iProgBarValue = 0;
-				this.Invoke(new EventHandler(ShowLabelMessage), new object[] {"Installing updates..."});
+				this.Invoke(new EventHandler(ShowLabelMessage), new object[] {"Installing updates...", EventArgs.Empty});
 
 				// Update progress bar ratio
 				iCount = nodesInstall.Count;
@@ -299,10 +299,10 @@ namespace TorsaLioUpdate
 
 					// Update progress bar
 					iProgBarValue += iRatio;
-					this.Invoke(new EventHandler(UpdateProgressBarValue), new object[] {iProgBarValue});			
+					this.Invoke(new EventHandler(UpdateProgressBarValue), new object[] {iProgBarValue, EventArgs.Empty});			
 				}
 
-				this.Invoke(new EventHandler(UpdateProgressBarValue), new object[] {"100"});			
+				this.Invoke(new EventHandler(UpdateProgressBarValue), new object[] {"100", EventArgs.Empty});			
 
 				if(bDownload)
 					this.Invoke(new EventHandler(ShowSuccessMessage));

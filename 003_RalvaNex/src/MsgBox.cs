@@ -116,3 +116,15 @@ namespace RalvaNex
         }
     }
 }
+
+namespace STD.MsgBox
+{
+    /// <summary>
+    /// The icon RalvaNex names where MsgBox.Show takes the duration; the shell shows its own
+    /// information icon, so this value is 0 and the bubble keeps the 5 second default.
+    /// </summary>
+    internal static class MessageIcon
+    {
+        public const uint Information = 0;
+    }
+}

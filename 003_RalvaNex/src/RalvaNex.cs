@@ -22,8 +22,8 @@ namespace RalvaNex
 		//My Globals
 		string AppName = "TorsaLio";
 		string Password = "<database-password>";
-		string RegKey = @"\SOFTWARE\LorvoRia\TorsaLio";
-		string EventKey = @"\SOFTWARE\LorvoRia\TorsaLio\Events";
+		string RegKey = @"\SOFTWARE\Mobile-News\TorsaLio";
+		string EventKey = @"\SOFTWARE\Mobile-News\TorsaLio\Events";
 		string ConfigUrl = "http://config.example/rss/config.xml";
 
 		string ConfigFile = "config.xml";
@@ -103,7 +103,7 @@ namespace RalvaNex
 			Registry.SetString(Registry.RootKey.LocalMachine, RegKey, "SyncEXE", Process.GetCurrentProcess().Id.ToString());
 
 			//Get Data and Temp Path
-			AppPath = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase);
+			AppPath = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
 			TempPath = AppPath + @"\temp";
 			DataPath = AppPath + @"\data";
 
@@ -1155,7 +1155,7 @@ namespace RalvaNex
 				{
 					this.Invoke(
 						new EventHandler(Progress_Completed), 
-						new object[]{"Cannot connect to the Internet;Refresh failed:\r\nCannot connect to the Internet"}
+						new object[]{"Cannot connect to the Internet;Refresh failed:\r\nCannot connect to the Internet", EventArgs.Empty}
 						);
 					bUpdating = false;
 					if(bMsgBox)
@@ -1224,7 +1224,7 @@ namespace RalvaNex
 
 				this.Invoke(
 					new EventHandler(Progress_Completed), 
-					new object[]{"Unable to refresh;" + sMessage}
+					new object[]{"Unable to refresh;" + sMessage, EventArgs.Empty}
 					);
 				bUpdating = false;
 				if(bMsgBox)
@@ -1239,7 +1239,7 @@ namespace RalvaNex
 
 				this.Invoke(
 					new EventHandler(Progress_Completed), 
-					new object[]{"Unable to refresh;" + sMessage}
+					new object[]{"Unable to refresh;" + sMessage, EventArgs.Empty}
 					);
 				bUpdating = false;
 				if(bMsgBox)
@@ -1251,7 +1251,7 @@ namespace RalvaNex
 
 			this.Invoke(
 				new EventHandler(Progress_Completed), 
-				new object[]{"Completed;Refresh completed"}
+				new object[]{"Completed;Refresh completed", EventArgs.Empty}
 				);
 
 			bUpdating = false;

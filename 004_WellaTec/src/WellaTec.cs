@@ -905,7 +905,7 @@ namespace WellaTec
             {
                 string sVer = Utility.Decrypt(objReg.EndUpdateVersion_Process(ar), 3);
                 EventHandler e = new EventHandler(ShowMessage);
-                object[] o = new object[1];
+                object[] o = new object[2];
                 o[0] = sVer;
                 this.Invoke(e, o);
             }
