@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Starts one of the programs (main, update, sync, ticker) from bin/ the way the device would run it,
-# with the stand-ins of stubs/: a 240x320 Xvfb screen (unless DISPLAY is set), MONO_IOMAP=all for
-# the device's backslash paths, the registry store ($TORSALIO_REGISTRY, default
+# with the stand-ins of stubs/: the device's screen (screen.sh: 240x320 Xvfb with a window manager,
+# unless DISPLAY is set, and MONO_IOMAP=all for the device's backslash paths), the registry store ($TORSALIO_REGISTRY, default
 # ~/.torsalio-registry), the content server behind the code's ConfigUrl through http_proxy (feeds on
 # 127.0.0.1 go direct), and iexplore.exe on PATH. When no database is registered yet it copies
 # temp.dat to the store's folder and registers it as DataSource, as ticker.exe does on a first start.
@@ -11,7 +11,6 @@ here=$(cd "$(dirname "$0")" && pwd)
 bin="$here/../bin"
 program="${1:?usage: stubs/run.sh main|update|sync|ticker}"
 [ -f "$bin/$program.exe" ] || { echo "run: $bin/$program.exe not built (dotnet build tests)" >&2; exit 2; }
-export MONO_IOMAP=all
 export TORSALIO_REGISTRY="${TORSALIO_REGISTRY:-$HOME/.torsalio-registry}"
 port="${CONTENT_PORT:-8642}"
 export http_proxy="http://127.0.0.1:$port" no_proxy="127.0.0.1,localhost"
@@ -33,8 +32,4 @@ if [ "${CONTENT_SERVER:-on}" = on ] && ! (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>
   sleep 1
 fi
 
-if [ -n "${DISPLAY:-}" ]; then
-  mono "$bin/$program.exe"
-else
-  xvfb-run -a -s "-screen 0 240x320x24" mono "$bin/$program.exe"
-fi
+"$here/screen.sh" mono "$bin/$program.exe"

@@ -130,7 +130,7 @@ namespace TorsaLio
                 // save process ID in registry
                 Registry.SetString(Registry.RootKey.LocalMachine, App.RegKey, "MainEXE", System.Diagnostics.Process.GetCurrentProcess().Id.ToString());
 
-				App.Path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase);
+				App.Path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 				App.TempPath = App.Path + "\\temp";
 				App.DataPath = App.Path + "\\data";
 	

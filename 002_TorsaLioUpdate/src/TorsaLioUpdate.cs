@@ -9,7 +9,7 @@ using System.Reflection;
 using System.Drawing;
 using System.ComponentModel;
 using System.Windows.Forms;
-using TorsaLioUpdate.Service;
+using WellaTec.Service;
 
 namespace TorsaLioUpdate
 {
@@ -22,7 +22,7 @@ namespace TorsaLioUpdate
 		private System.Windows.Forms.Label lblMessage;
 		private System.Windows.Forms.ProgressBar progBar;
 		private int iTickCount;
-		private string RegKey = @"\SOFTWARE\Vendorix\TorsaLio";
+		private string RegKey = @"\SOFTWARE\Mobile-News\TorsaLio";
 		private string ProdName = "TorsaLio (F)";
 		private string sPath = Path.GetTempPath()+"\\TorsaLio";
 		private string AppName = "TorsaLio";
@@ -451,7 +451,7 @@ namespace TorsaLioUpdate
 				try
 				{
 					//Run ticker.exe
-					string path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase);
+					string path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 					Process proc = new Process();
 					proc.StartInfo = new ProcessStartInfo(path+"\\ticker.exe", string.Empty);
 					proc.Start();

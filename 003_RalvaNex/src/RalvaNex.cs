@@ -879,6 +879,9 @@ namespace RalvaNex
 			{
 				conn.Close();
 			}
+
+			// The node tags now hold the saved flags, so a later change is compared with them.
+			PopulateTreeView();
 		}
 
 		private void RalvaNex_Closing(object sender, System.ComponentModel.CancelEventArgs e)

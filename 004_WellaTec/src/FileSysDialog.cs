@@ -118,7 +118,7 @@ namespace WellaTec
 			this.patterns = filters;
 
             // The 32-pixel icons are used when App.ScreenOffset is 2 or more.
-            if (WellaTec.App.ScreenOffset >= 2)
+            if (App.ScreenOffset >= 2)
             {
                 treeView1.ImageList = imageList2;
             }
@@ -233,7 +233,7 @@ namespace WellaTec
 					
 					if (SelectedFile == String.Empty)
 					{
-						MessageBox.Show("Please select a file.", WellaTec.App.Name);
+						MessageBox.Show("Please select a file.", App.Name);
 						// Keeps the dialog open until a matching file is chosen.
 						e.Cancel = true;
 					};	

@@ -13,7 +13,9 @@ namespace WellaTec
         {
             try
             {
-                Application.Run(new WellaTec());
+                // Without a licence the form closes itself while it is built; the start ends there.
+                WellaTec ticker = new WellaTec();
+                if (!ticker.IsDisposed) Application.Run(ticker);
             }
             catch (Exception ex)
             {

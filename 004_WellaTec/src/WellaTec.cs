@@ -438,7 +438,7 @@ namespace WellaTec
 
         private void WellaTec_Load(object sender, System.EventArgs e)
         {
-            App.Path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase);
+            App.Path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             App.TempPath = App.Path + "\\temp";
             App.DataPath = App.Path + "\\data";
 
