@@ -15,6 +15,9 @@ export TORSALIO_REGISTRY="${TORSALIO_REGISTRY:-$HOME/.torsalio-registry}"
 port="${CONTENT_PORT:-8642}"
 export http_proxy="http://127.0.0.1:$port" no_proxy="127.0.0.1,localhost"
 export PATH="$here/bin:$PATH"
+# A program that another starts as "folder\x.exe" sees no folder of its own on this host, so the
+# loaders find its assemblies and the device libraries (libcoredll.so, libaygshell.so) through these.
+export LD_LIBRARY_PATH="$bin${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}" MONO_PATH="$bin"
 
 key="$TORSALIO_REGISTRY/HKEY_LOCAL_MACHINE/SOFTWARE/Mobile-News/TorsaLio"
 if [ ! -s "$key/DataSource" ]; then

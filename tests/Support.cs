@@ -37,6 +37,10 @@ public class Device : IDisposable
         Directory.CreateDirectory(Dir);
         Environment.SetEnvironmentVariable("TORSALIO_REGISTRY", Path.Combine(Dir, "registry"));
         Environment.SetEnvironmentVariable("IEXPLORE_LOG", Path.Combine(Dir, "iexplore.log"));
+        // A program started by another as "folder\x.exe" sees no folder of its own on this host;
+        // the loaders find its assemblies and the device libraries through these, as in run.sh.
+        Environment.SetEnvironmentVariable("LD_LIBRARY_PATH", Bin);
+        Environment.SetEnvironmentVariable("MONO_PATH", Bin);
         Database = Path.Combine(Dir, "torsalio.sdf");
         File.Copy(Path.Combine(Bin, "temp.dat"), Database);
         Sql(sql);
@@ -56,7 +60,9 @@ public class Device : IDisposable
             {
                 if (f.Modal)
                 {
-                    Dialogs.Add(f.Text + ": " + Texts(f));
+                    // Mono's MessageBox draws its text itself and keeps it in msgbox_text.
+                    FieldInfo text = f.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
+                    Dialogs.Add(f.Text + ": " + (text != null ? text.GetValue(f) : Texts(f)));
                     f.Close();
                 }
             }
@@ -208,7 +214,7 @@ public static class Private
 public class FeedServer : IDisposable
 {
     private readonly HttpListener listener = new HttpListener();
-    private readonly Dictionary<string, string> docs = new Dictionary<string, string>();
+    private readonly Dictionary<string, byte[]> docs = new Dictionary<string, byte[]>();
     private readonly Dictionary<string, int> delays = new Dictionary<string, int>();
     public readonly string Root;
     public int Requests;
@@ -222,6 +228,11 @@ public class FeedServer : IDisposable
     }
 
     public string Add(string path, string body, int delayMs = 0)
+    {
+        return AddBytes(path, Encoding.UTF8.GetBytes(body), delayMs);
+    }
+
+    public string AddBytes(string path, byte[] body, int delayMs = 0)
     {
         lock (docs)
         {
@@ -246,7 +257,7 @@ public class FeedServer : IDisposable
             {
                 Interlocked.Increment(ref Requests);
                 string path = ctx.Request.Url.AbsolutePath.TrimStart('/');
-                string body; int delay;
+                byte[] body; int delay;
                 lock (docs)
                 {
                     docs.TryGetValue(path, out body);
@@ -259,9 +270,8 @@ public class FeedServer : IDisposable
                     else if (ctx.Request.Headers["If-Modified-Since"] != null) ctx.Response.StatusCode = 304;
                     else
                     {
-                        byte[] bytes = Encoding.UTF8.GetBytes(body);
                         ctx.Response.AddHeader("Last-Modified", "Mon, 14 Dec 2026 08:00:00 GMT");
-                        ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                        ctx.Response.OutputStream.Write(body, 0, body.Length);
                     }
                     ctx.Response.Close();
                 }
