@@ -37,6 +37,11 @@ public class Device : IDisposable
         Directory.CreateDirectory(Dir);
         Environment.SetEnvironmentVariable("TORSALIO_REGISTRY", Path.Combine(Dir, "registry"));
         Environment.SetEnvironmentVariable("IEXPLORE_LOG", Path.Combine(Dir, "iexplore.log"));
+        string browser = Path.GetFullPath(Path.Combine(Bin, "..", "stubs", "bin"));
+        if (!Environment.GetEnvironmentVariable("PATH").StartsWith(browser))
+        {
+            Environment.SetEnvironmentVariable("PATH", browser + ":" + Environment.GetEnvironmentVariable("PATH"));
+        }
         // A program started by another as "folder\x.exe" sees no folder of its own on this host;
         // the loaders find its assemblies and the device libraries through these, as in run.sh.
         Environment.SetEnvironmentVariable("LD_LIBRARY_PATH", Bin);
