@@ -139,6 +139,15 @@ public class Device : IDisposable
 
     public void Dispose()
     {
+        // Programs a job started (their ids are in the registry) end with the test.
+        foreach (string exe in new[] { "MainEXE", "SyncEXE", "TickerEXE" })
+        {
+            int pid;
+            if (int.TryParse(Get(exe), out pid) && pid != Process.GetCurrentProcess().Id)
+            {
+                try { Process.GetProcessById(pid).Kill(); } catch { }
+            }
+        }
         closer.Dispose();
         foreach (Form f in new List<Form>(OpenForms())) f.Dispose();
         try { Directory.Delete(Dir, true); } catch { }

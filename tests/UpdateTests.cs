@@ -58,7 +58,6 @@ public class UpdateTests
 
             // Closing after the run starts ticker.exe from the programs' folder.
             Device.Pump(() => device.Get("TickerEXE") != null, 30000);
-            Process.GetProcessById(int.Parse(device.Get("TickerEXE"))).Kill();
         }
         File.Delete(marker);
         File.Delete(marker + ".exe");
@@ -74,6 +73,7 @@ public class UpdateTests
             Private.Call(form, "ShowMessage", Answer(server.Root + "missing.cab", "missing.cab"), EventArgs.Empty);
             Device.Pump(() => device.Dialogs.Count > 0);
             Assert.Contains("Update failed.", device.Dialogs[0]);
+            Device.Pump(() => device.Get("TickerEXE") != null, 30000);
 
             form = Start();
             Private.Call(form, "ShowMessage", "", EventArgs.Empty);
