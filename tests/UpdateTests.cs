@@ -64,7 +64,7 @@ public class UpdateTests
     }
 
     [Fact]
-    public void FailedDownloadSaysUpdateFailed()
+    public void FailedOrCancelledDownload()
     {
         using (FeedServer server = new FeedServer())
         using (Device device = new Device())
@@ -79,6 +79,16 @@ public class UpdateTests
             Private.Call(form, "ShowMessage", "", EventArgs.Empty);
             Device.Pump(() => device.Dialogs.Count > 1);
             Assert.Contains("Your copy of TorsaLio is up to date.", device.Dialogs[1]);
+
+            // Cancel while a download runs.
+            form = Start();
+            Private.Call(form, "ShowMessage", Answer(server.Add("slow.cab", "cab", 5000), "slow.cab"), EventArgs.Empty);
+            Device.Pump(() => Message(form) == "Downloading updates...");
+            Private.Click(form, "btnFinish_Click");
+            Assert.Equal("Update cancelled", Message(form));
+            Assert.Equal("Finish", Private.Get<Button>(form, "btnFinish").Text);
+            Device.Pump(5500);
+            Assert.Equal(2, device.Dialogs.Count);
         }
     }
 }

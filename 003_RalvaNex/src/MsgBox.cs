@@ -120,8 +120,8 @@ namespace RalvaNex
 namespace STD.MsgBox
 {
     /// <summary>
-    /// The icon RalvaNex names where MsgBox.Show takes the duration; the shell shows its own
-    /// information icon, so this value is 0 and the bubble keeps the 5 second default.
+    /// The icon RalvaNex names where MsgBox.Show takes the bubble's duration; as a duration it is
+    /// 0, so the bubble keeps its 5 second default.
     /// </summary>
     internal static class MessageIcon
     {
