@@ -1946,7 +1946,7 @@ namespace TorsaLio
 				{										
 					// Starts the rotation at a random ad. After a load, iIndex always points at
 					// the next ad to show.
-					iIndex = Utility.Random(picsNodes.Count-1);
+					iIndex = Utility.Random(picsNodes.Count) - 1;
 					try
 					{
 						string picPath = App.ImgPath + picsNodes[iIndex].Attributes["name"].Value;
@@ -2044,6 +2044,8 @@ namespace TorsaLio
 			settings.ShowDialog();
 			this.Show();
 			bool bDataChanged = settings.DataSourceChanged;
+			bool bSpeedChanged = settings.TickerSpeedChanged;
+			bool bFeedChanged = settings.TickerFeedChanged;
 			settings.Dispose();
 			// A new data source means rebuilding the tree and telling the ticker and sync programs
 			// to reconnect.
@@ -2056,6 +2058,10 @@ namespace TorsaLio
 				Registry.SetString(Registry.RootKey.LocalMachine, App.EventKey, "TickerDataSourceChanged", "true");
 				Registry.SetString(Registry.RootKey.LocalMachine, App.EventKey, "SyncDataSourceChanged", "true");
 			}		
+			if(bSpeedChanged)
+				Registry.SetString(Registry.RootKey.LocalMachine, App.EventKey, "TickerSpeedChanged", "true");
+			if(bFeedChanged)
+				Registry.SetString(Registry.RootKey.LocalMachine, App.EventKey, "TickerFeedChanged", "true");
 		}
 
 		private void mnuHelpTopics_Click(object sender, System.EventArgs e)
