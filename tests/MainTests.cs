@@ -46,6 +46,16 @@ public class MainTests
         Device.Pump(() => Private.Get<Button>(subs, "btnCancel").Text == "Continue");
     }
 
+    /// <summary>Goes from the first page to the feeds of the OPML file <paramref name="file"/>.</summary>
+    private static void ImportFile(Subscriptions subs, string file)
+    {
+        Private.Get<RadioButton>(subs, "rbImport").Checked = true;
+        Private.Get<RadioButton>(subs, "rbLocal").Checked = true;
+        Private.Click(subs, "btnNext_Click");
+        Private.Get<TextBox>(subs, "txtOPML").Text = file;
+        Private.Click(subs, "btnOPMLNext_Click");
+    }
+
     [Fact]
     public void StartWithoutLicenceCloses()
     {
@@ -147,11 +157,7 @@ public class MainTests
             File.WriteAllText(file, Opml("World", feeds.AddFile("world.xml", "world.xml")));
             Subscriptions subs = new Subscriptions();
             subs.Show();
-            Private.Get<RadioButton>(subs, "rbImport").Checked = true;
-            Private.Get<RadioButton>(subs, "rbLocal").Checked = true;
-            Private.Click(subs, "btnNext_Click");
-            Private.Get<TextBox>(subs, "txtOPML").Text = file;
-            Private.Click(subs, "btnOPMLNext_Click");
+            ImportFile(subs, file);
             ListView list = Private.Get<ListView>(subs, "lvFeeds");
             Assert.Equal("World", list.Items[0].Text);
             list.Items[0].Checked = true;
@@ -161,9 +167,7 @@ public class MainTests
             Private.Click(subs, "btnCancel_Click");
 
             File.WriteAllText(file, "<opml><body/></opml>");
-            Private.Click(subs, "btnNext_Click");
-            Private.Get<TextBox>(subs, "txtOPML").Text = file;
-            Private.Click(subs, "btnOPMLNext_Click");
+            ImportFile(subs, file);
             Assert.Contains("Invalid OPML subscription list.", device.Dialogs[0]);
 
             // From a URL the list leaves out feeds already stored.
@@ -186,11 +190,7 @@ public class MainTests
             File.WriteAllText(file, Opml("Slow", feeds.Add("slow.xml", "<rss/>", 5000)));
             Subscriptions subs = new Subscriptions();
             subs.Show();
-            Private.Get<RadioButton>(subs, "rbImport").Checked = true;
-            Private.Get<RadioButton>(subs, "rbLocal").Checked = true;
-            Private.Click(subs, "btnNext_Click");
-            Private.Get<TextBox>(subs, "txtOPML").Text = file;
-            Private.Click(subs, "btnOPMLNext_Click");
+            ImportFile(subs, file);
             Private.Get<ListView>(subs, "lvFeeds").Items[0].Checked = true;
             Private.Click(subs, "btnFeedsNext_Click");
             Private.Click(subs, "btnFolderNext_Click");

@@ -222,26 +222,21 @@ namespace System.Data.SqlServerCe
 
         public int ExecuteNonQuery()
         {
-            using (SqliteCommand cmd = Prepare())
-            {
-                try
-                {
-                    return cmd.ExecuteNonQuery();
-                }
-                catch (SqliteException e)
-                {
-                    throw SqlCeException.From(e);
-                }
-            }
+            return Execute(cmd => cmd.ExecuteNonQuery());
         }
 
         public object ExecuteScalar()
+        {
+            return Execute(cmd => cmd.ExecuteScalar());
+        }
+
+        private T Execute<T>(Func<SqliteCommand, T> run)
         {
             using (SqliteCommand cmd = Prepare())
             {
                 try
                 {
-                    return cmd.ExecuteScalar();
+                    return run(cmd);
                 }
                 catch (SqliteException e)
                 {
