@@ -96,6 +96,12 @@ public class TickerTests
 
             ticker.Reload();
             Assert.Equal(240, img2.Left);
+
+            // No news and no ads: both sequences are empty, and the ticker still loads.
+            ticker.NewsLinks = new Link[0];
+            ticker.AdLinks = new Link[0];
+            ticker.Load();
+            ticker.Reload();
         }
     }
 
@@ -122,9 +128,10 @@ public class TickerTests
         using (Device device = NewDevice(
             "INSERT INTO Folders (name) VALUES ('News')",
             "INSERT INTO Feeds (title, xmlUrl, folder) VALUES ('World', 'http://127.0.0.1:1/w', 1)",
-            "INSERT INTO Feeds (title, xmlUrl, folder) VALUES ('Sport', 'http://127.0.0.1:1/s', 1)"))
+            "INSERT INTO Feeds (title, xmlUrl, folder) VALUES ('Sport', 'http://127.0.0.1:1/s', 1)",
+            "INSERT INTO Countries (name, selected) VALUES ('Côte d''Ivoire', 'F')"))
         {
-            File.WriteAllText(App.DataPath + App.ConfigFile, "<config><default/><country name=\"Japan\" selected=\"false\"/></config>");
+            File.WriteAllText(App.DataPath + App.ConfigFile, "<config><default/><country name=\"Côte d'Ivoire\" selected=\"false\"/><country name=\"Japan\" selected=\"false\"/></config>");
             App.Speed = 4;
             App.RF_Text = "3 Hours";
             App.RF_Value = 10800000;
@@ -145,7 +152,8 @@ public class TickerTests
             Private.Get<ComboBox>(settings, "cboInterval").SelectedIndex = 1;
             Private.Get<NumericUpDown>(settings, "nudInterval").Value = 15;
             Private.Get<CheckBox>(settings, "chkEvery").Checked = false;
-            Private.Get<ListView>(settings, "lvCountry").Items[1].Checked = true;
+            Private.Get<ListView>(settings, "lvCountry").Items[0].Checked = true;
+            Private.Get<ListView>(settings, "lvCountry").Items[2].Checked = true;
             Private.Click(settings, "mnuOK_Click");
             settings.Close();
 
@@ -159,7 +167,9 @@ public class TickerTests
             Assert.Equal("False", device.Get("RF_Every"));
             Assert.Equal("true", device.Get("SyncRefreshChanged", true));
             Assert.Equal("T", device.Scalar("SELECT selected FROM Countries WHERE name = 'Japan'"));
-            Assert.Contains("selected=\"true\"", File.ReadAllText(App.DataPath + App.ConfigFile));
+            Assert.Equal("T", device.Scalar("SELECT selected FROM Countries WHERE name = 'Côte d''Ivoire'"));
+            Assert.Contains("<country name=\"Côte d'Ivoire\" selected=\"true\"", File.ReadAllText(App.DataPath + App.ConfigFile));
+            Assert.Contains("<country name=\"Japan\" selected=\"true\"", File.ReadAllText(App.DataPath + App.ConfigFile));
             Assert.Equal("true", device.Get("RefreshFeeds", true));
         }
     }
@@ -193,7 +203,7 @@ public class TickerTests
     {
         using (Device device = NewDevice(
             "INSERT INTO Feeds (title, xmlUrl) VALUES ('World', 'http://127.0.0.1:1/w')",
-            "INSERT INTO Feed_Data (channel, title, link, description, pubdate, enclosure_url) VALUES (1, 'Summit', 'http://127.0.0.1:1/1', '<b>Leaders</b> meet', 'Mon, 14 Dec 2026', 'http://127.0.0.1:1/summit.mp3')"))
+            "INSERT INTO Feed_Data (channel, title, link, description, pubdate, enclosure_url) VALUES (1, 'Summit', 'http://127.0.0.1:1/1', '<b>Leaders</b> meet<script>alert(1)</script>', 'Mon, 14 Dec 2026', 'http://127.0.0.1:1/summit.mp3')"))
         {
             string html = App.TempPath + App.HtmlFile;
             using (Browser item = new Browser("1", "N"))
@@ -202,8 +212,9 @@ public class TickerTests
                 Assert.Contains("href=\"http://127.0.0.1:1/1\">Summit</a>", page);
                 Assert.Contains(">World</font>", page);
                 Assert.Contains("Mon, 14 Dec 2026", page);
-                Assert.Contains(">summit.mp3<a>", page);
-                Assert.Contains("<b>Leaders</b> meet", page);
+                Assert.Contains(">summit.mp3</a>", page);
+                // The feed's markup is kept, its script is not.
+                Assert.Contains("<b>Leaders</b> meet</font>", page);
             }
 
             File.WriteAllText(App.TempPath + App.AdsFile, "<root><item id=\"A1\"><title>Offer</title><link>http://www.newsticker.example/o</link><description>&lt;i&gt;Cheap&lt;/i&gt;</description></item></root>");
@@ -287,6 +298,13 @@ public class TickerTests
             device.Set("DataSource", gone);
             Assert.True(Database.Connect());
             Assert.True(File.Exists(gone));
+
+            // A registered file that exists but does not open is kept as it is.
+            string broken = Path.Combine(device.Dir, "broken.sdf");
+            File.WriteAllText(broken, "not a database");
+            device.Set("DataSource", broken);
+            Assert.False(Database.Connect());
+            Assert.Equal("not a database", File.ReadAllText(broken));
 
             Assert.False(Database.Attach(Path.Combine(device.Dir, "none.sdf")));
             Assert.True(Database.Attach(device.Database));

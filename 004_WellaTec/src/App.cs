@@ -91,7 +91,7 @@ namespace WellaTec
         {
             if (Screen.PrimaryScreen.Bounds.Width != Screen.PrimaryScreen.Bounds.Height)
             {
-                return (float)Math.Sqrt((Screen.PrimaryScreen.Bounds.Width * Screen.PrimaryScreen.Bounds.Height) / (320 * 240));
+                return (float)Math.Sqrt((Screen.PrimaryScreen.Bounds.Width * Screen.PrimaryScreen.Bounds.Height) / (320 * 240.0));
             }
             else
             {
@@ -223,7 +223,6 @@ namespace WellaTec
             text = text.Replace("&quot;", Convert.ToChar(34).ToString());
             text = text.Replace("&lt;", Convert.ToChar(60).ToString());
             text = text.Replace("&gt;", Convert.ToChar(62).ToString());
-            text = text.Replace("&amp;", Convert.ToChar(38).ToString());
             text = text.Replace("&nbsp;", Convert.ToChar(32).ToString());
             text = text.Replace("&apos;", Convert.ToChar(39).ToString());
 
@@ -231,6 +230,8 @@ namespace WellaTec
             {
                 text = text.Replace("&#" + i + ";", Convert.ToChar(i).ToString());
             }
+            // Last, so the text an escaped ampersand reveals is not decoded again.
+            text = text.Replace("&amp;", Convert.ToChar(38).ToString());
 
             return text;
         }

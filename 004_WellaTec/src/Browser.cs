@@ -116,9 +116,9 @@ namespace WellaTec
                     }
                     if (enclosure != string.Empty)
                     {
-                        sb.Append("<br/><a style=\"font-family:Tahoma; font-size:8.5pt\" href=\"" + HtmlEncode(enclosure) + "\">" + HtmlEncode(App.GetFilename(enclosure)) + "<a><br/>");
+                        sb.Append("<br/><a style=\"font-family:Tahoma; font-size:8.5pt\" href=\"" + HtmlEncode(enclosure) + "\">" + HtmlEncode(App.GetFilename(enclosure)) + "</a><br/>");
                     }
-                    sb.Append("<br/><font style=\"font-family:Tahoma; font-size:9pt\">" + description + "</font><br/><br/>");
+                    sb.Append("<br/><font style=\"font-family:Tahoma; font-size:9pt\">" + new Ganss.Xss.HtmlSanitizer().Sanitize(description) + "</font><br/><br/>");
                     sb.Append("</body></html>");
 
                     string path = App.TempPath + App.HtmlFile;
@@ -129,6 +129,10 @@ namespace WellaTec
                 }
                 catch
                 {
+                    content = string.Empty;
+                }
+                finally
+                {
                     dt.Dispose();
                     if (da.SelectCommand != null)
                     {
@@ -136,7 +140,6 @@ namespace WellaTec
                     }
                     da.Dispose();
                     Conn.Dispose();
-                    content = string.Empty;
                 }
             }
             else if (type == "A")

@@ -39,8 +39,10 @@ namespace WellaTec
         }
         else
         {
-         if (Create(DataSource, true)) return true;
-         else return CreateNew();
+         // An existing file is only attached, never overwritten with the template: its data
+         // stays, and the caller reports the database as not found.
+         if (Create(DataSource, false)) return true;
+         else return false;
         }
        }
        else

@@ -65,7 +65,7 @@ namespace WellaTec
 				data = GetValue(rootKey, keyName, valueName);
 				if (data != null) 
 				{
-					sRet = System.Text.Encoding.Unicode.GetString(data, 0, data.Length);
+					sRet = System.Text.Encoding.Unicode.GetString(data, 0, data.Length).TrimEnd('\0');
 				} 
 			} 
 			catch 
@@ -161,8 +161,8 @@ namespace WellaTec
 				if (WinApi.RegCreateKeyEx((UInt32)rootKey, keyName, 0, null, 0
 						, 0, null, out hKey, out disp) == 0) 
 				{
-					WinApi.RegSetValueEx(hKey, valueName, 0,0, bData, bData.Length);
-					rc = true;
+					// Type 1 is REG_SZ, a string value.
+					rc = WinApi.RegSetValueEx(hKey, valueName, 0,1, bData, bData.Length) == 0;
 				}
 			} 
 			finally 

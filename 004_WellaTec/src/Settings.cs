@@ -1049,10 +1049,8 @@ namespace WellaTec
 			{
 				foreach (ListViewItem item in this.lvCountry.Items) 
 				{
-					// Builds the XPath by pasting the item text directly into the quotes, so a
-					// country name with an apostrophe changes the query string; names are matched
-					// exactly as they appear in the list.
-					XmlNode objNode = objConfig.DocumentElement.SelectSingleNode("country[@name='" + item.Text + "']");
+					// Names are matched exactly as they appear in the list.
+					XmlNode objNode = objConfig.DocumentElement.SelectSingleNode("country[@name=" + XPathString(item.Text) + "]");
 	
 					if (objNode != null) 
 					{
@@ -1073,6 +1071,17 @@ namespace WellaTec
 			// Set even when the config file could not be loaded, so closing with OK still writes
 			// the RefreshFeeds event flag after a data source change.
 			this.bConfigChanged = true;
+		}
+
+		/// <summary>
+		/// Quotes a country name as an XPath string literal. XPath has no escapes, so a name with an
+		/// apostrophe goes in double quotes, and one with both kinds is joined with concat().
+		/// </summary>
+		private static string XPathString(string value)
+		{
+			if (value.IndexOf('\'') < 0) return "'" + value + "'";
+			if (value.IndexOf('"') < 0) return "\"" + value + "\"";
+			return "concat('" + value.Replace("'", "', \"'\", '") + "')";
 		}
 
 		/// <summary>
@@ -1162,7 +1171,7 @@ namespace WellaTec
 								cmdSave.ExecuteNonQuery();
 
 								// update config file
-								XmlNode objNode = objConfig.DocumentElement.SelectSingleNode("country[@name='" + item.Text + "']");
+								XmlNode objNode = objConfig.DocumentElement.SelectSingleNode("country[@name=" + XPathString(item.Text) + "]");
 	
 								if (objNode != null) 
 								{
@@ -1178,7 +1187,7 @@ namespace WellaTec
 								cmdSave.ExecuteNonQuery();
 
 								// update config file
-								XmlNode objNode = objConfig.DocumentElement.SelectSingleNode("country[@name='" + item.Text + "']");
+								XmlNode objNode = objConfig.DocumentElement.SelectSingleNode("country[@name=" + XPathString(item.Text) + "]");
 	
 								if (objNode != null) 
 								{

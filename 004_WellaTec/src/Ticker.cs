@@ -107,6 +107,18 @@ namespace WellaTec
                 {
                     fgBrush.Dispose();
                 }
+                if (img1 != null)
+                {
+                    img1.Dispose();
+                }
+                if (img2 != null)
+                {
+                    img2.Dispose();
+                }
+                if (img3 != null)
+                {
+                    img3.Dispose();
+                }
             }
             base.Dispose(disposing);
         }
@@ -426,14 +438,14 @@ namespace WellaTec
             tickerHeight = iHeight / 2;
             linkTop = App.Offset(2);
 
-            if (nLinks != null)
+            if (nLinks != null && nLinks.Length > 0)
             {
                 // With iWidth 240 this sets X to 240. CalculateN then subtracts 240 when filling
                 // img2, so the first link starts at img2's left edge, just beyond the visible
                 // area. img1 is left blank so that the text scrolls in from the right.
                 nLinks[0].SetX(iWidth);
             }
-            if (aLinks != null)
+            if (aLinks != null && aLinks.Length > 0)
             {
                 aLinks[0].SetX(iWidth);
             }
@@ -474,11 +486,11 @@ namespace WellaTec
         /// </summary>
         public void Reload()
         {
-            if (nLinks != null)
+            if (nLinks != null && nLinks.Length > 0)
             {
                 nLinks[0].SetX(iWidth);
             }
-            if (aLinks != null)
+            if (aLinks != null && aLinks.Length > 0)
             {
                 aLinks[0].SetX(iWidth);
             }
