@@ -8,6 +8,7 @@ using System.Xml;
 using Xunit;
 using App = main::TorsaLio.App;
 using Database = main::WellaTec.Database;
+using Registry = main::TorsaLio.Registry;
 using Subscriptions = main::TorsaLio.Subscriptions;
 
 /// <summary>main.exe: its licence check, and behind it the classes main.exe builds.</summary>
@@ -303,5 +304,18 @@ public class MainTests
         Assert.Equal("&lt;", App.XMLDecode("&amp;lt;"));
         Assert.Equal("Mon, 5 Jan 2004 8:05 GMT", App.FormatDate("2004-01-05T09:05:00+01:00"));
         Assert.Equal("not a date", App.FormatDate("not a date"));
+    }
+
+    [Fact]
+    public void RegistryReadsAStringWithoutItsNullAndReportsAFailedWrite()
+    {
+        using (Device device = NewDevice())
+        {
+            device.Set("Name", "abc\0");
+            Assert.Equal("abc", Registry.GetString(Registry.RootKey.LocalMachine, App.RegKey, "Name"));
+            // A folder where the value's file belongs makes the write fail.
+            Directory.CreateDirectory(Path.Combine(device.Dir, "registry", Device.RegKey, "Blocked"));
+            Assert.False(Registry.SetString(Registry.RootKey.LocalMachine, App.RegKey, "Blocked", "x"));
+        }
     }
 }

@@ -121,10 +121,9 @@ namespace TorsaLio
 			}
 			else
 			{
-				// 76800 is the area of 240x320, so that screen gives 1.0. The division is an
-				// integer one before Sqrt: 480x640 = 307200 gives 307200/76800 = 4, and the square
-				// root is 2.0.
-				return (float) Math.Sqrt((double) (Screen.PrimaryScreen.Bounds.Width * Screen.PrimaryScreen.Bounds.Height / 76800));
+				// 76800 is the area of 240x320, so that screen gives 1.0: 480x640 = 307200 gives
+				// 307200/76800 = 4, and the square root is 2.0; 600x800 gives 2.5.
+				return (float) Math.Sqrt((double) (Screen.PrimaryScreen.Bounds.Width * Screen.PrimaryScreen.Bounds.Height / 76800.0));
 			}
 		}
 
@@ -324,7 +323,7 @@ namespace TorsaLio
 			XmlNode pubdateNode = doc.SelectSingleNode("//channel/pubDate");
 			if (pubdateNode != null)
 			{
-				pubdateNode.InnerText.Trim();
+				updated = pubdateNode.InnerText.Trim();
 			}
 
 			XmlNodeList xnl = doc.SelectNodes("//channel/item");
@@ -358,6 +357,10 @@ namespace TorsaLio
 				if (pubdateNode2 != null)
 				{
 					pubdate = pubdateNode2.InnerText.Trim();
+				}
+				else
+				{
+					pubdate = updated;
 				}
 				if (sourceNode != null)
 				{
@@ -663,6 +666,7 @@ namespace TorsaLio
 			cmd.Parameters.Add("@source", source);
 			cmd.Parameters.Add("@created", date);
 			cmd.ExecuteNonQuery();
+			cmd.Dispose();
 		}
 
 
@@ -699,6 +703,7 @@ namespace TorsaLio
 			cmd.Parameters.Add("@enclosure_type", enclosure_type);
 			cmd.Parameters.Add("@created", date);
 			cmd.ExecuteNonQuery();
+			cmd.Dispose();
 		}
 
 
@@ -786,17 +791,17 @@ namespace TorsaLio
 		    text = text.Replace("&quot;", Convert.ToChar(34).ToString());
 		    text = text.Replace("&lt;", Convert.ToChar(60).ToString());
 		    text = text.Replace("&gt;", Convert.ToChar(62).ToString());
-		    // &amp; is decoded after &quot;, &lt; and &gt;, so "&amp;lt;" becomes "&lt;" rather
-		    // than "<".
-		    text = text.Replace("&amp;", Convert.ToChar(38).ToString());
 		    text = text.Replace("&nbsp;", Convert.ToChar(32).ToString());
 		    text = text.Replace("&apos;", Convert.ToChar(39).ToString());
 
-		    // decode numeric character references for ASCII 32 to 127
-		    for (int i = 32; i <= 127; i++)
+		    // decode numeric character references for ASCII 0 to 127, which covers the control
+		    // characters XMLEncode writes as references
+		    for (int i = 0; i <= 127; i++)
 		    {
 		        text = text.Replace("&#" + i + ";", Convert.ToChar(i).ToString());
 		    }
+		    // &amp; is decoded last, so "&amp;lt;" becomes "&lt;" rather than "<".
+		    text = text.Replace("&amp;", Convert.ToChar(38).ToString());
 
 		    return text;
 		}

@@ -1269,7 +1269,8 @@ namespace TorsaLio
 						this.advList.ActiveRowIndex -= 1;
 					break;
 				case Keys.Enter:
-					OpenItem(this.advList.SelectedRow["id"].ToString());	
+					if(this.advList.SelectedRow != null)
+						OpenItem(this.advList.SelectedRow["id"].ToString());	
 					break;
 				case Keys.Right:
 					break;
@@ -1847,6 +1848,7 @@ namespace TorsaLio
 				{
 					cn.Open();
 					trans = cn.BeginTransaction();
+					cmd.Transaction = trans;
 					// Items are deleted before their feed inside one transaction. The commit
 					// happens only if the feed row itself was deleted; otherwise the rollback
 					// keeps the items.
@@ -1897,6 +1899,7 @@ namespace TorsaLio
 				{					
 					cn.Open();
 					trans = cn.BeginTransaction();
+					cmd.Transaction = trans;
 					// Deletes in order: items of the folder's feeds, then the feeds, then the
 					// folder. The commit depends only on the folder row being found.
 					cmd.ExecuteNonQuery();
@@ -1952,7 +1955,10 @@ namespace TorsaLio
 						string picPath = App.ImgPath + picsNodes[iIndex].Attributes["name"].Value;
 						this.sPicUrl = picsNodes[iIndex].Attributes["link"].Value;
 						iDuration = int.Parse(picsNodes[iIndex].Attributes["duration"].Value);
+						System.Drawing.Image oldImage = this.picBox.Image;
 						this.picBox.Image = new Bitmap(picPath);
+						if(oldImage != null)
+							oldImage.Dispose();
 						iTick = 0;					
 					}
 					catch{iTick = iDuration;}			
@@ -1981,7 +1987,10 @@ namespace TorsaLio
 						string picPath = App.ImgPath + picsNodes[iIndex].Attributes["name"].Value;
 						this.sPicUrl = picsNodes[iIndex].Attributes["link"].Value;
 						iDuration = int.Parse(picsNodes[iIndex].Attributes["duration"].Value);
+						System.Drawing.Image oldImage = this.picBox.Image;
 						this.picBox.Image = new Bitmap(picPath);
+						if(oldImage != null)
+							oldImage.Dispose();
 						iTick = 0;					
 					}
 					catch{iTick = iDuration;}	
@@ -2001,7 +2010,8 @@ namespace TorsaLio
 
 		private void mnuRead_Click(object sender, System.EventArgs e)
 		{
-			this.OpenItem(this.advList.SelectedRow["id"].ToString());
+			if(this.advList.SelectedRow != null)
+				this.OpenItem(this.advList.SelectedRow["id"].ToString());
 		}
 
 		private void mnuClose_Click(object sender, System.EventArgs e)

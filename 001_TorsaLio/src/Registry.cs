@@ -21,9 +21,9 @@ namespace TorsaLio
 				byte[] b = GetValue(rootKey, keyName, valueName);
 				if (b != null)
 				{
-					// Registry strings are read as UTF-16 bytes, and any terminating null
-					// character the data holds is kept in the result.
-					value = Encoding.Unicode.GetString(b, 0, b.Length);
+					// Registry strings are read as UTF-16 bytes, and a terminating null
+					// character the data holds is dropped.
+					value = Encoding.Unicode.GetString(b, 0, b.Length).TrimEnd('\0');
 				}
 			}
 			catch
@@ -130,8 +130,7 @@ namespace TorsaLio
 		///<returns>True if succeeded, otherwise false to indicate failure</returns> 
 		public static bool SetString(RootKey rootKey, string keyName, string valueName, string valueData)
 		{
-			// This becomes true once the key is created or opened, whatever RegSetValueEx then
-			// returns.
+			// This becomes true only when RegSetValueEx writes the value.
 			bool success = false;
 			uint hKey = 0;
 			int dwDisp = 0;
@@ -144,11 +143,9 @@ namespace TorsaLio
 				// create a new registry key 
 				if (WinApi.RegCreateKeyEx((uint)rootKey, keyName, 0, null, 0, 0, null, out hKey, out dwDisp) == 0)
 				{
-					// write data to the registry 
-					WinApi.RegSetValueEx(hKey, valueName, 0, 0, data, data.Length);
-
-					// set return value to true as operation was successfull 
-					success = true;
+					// write data to the registry as type 1, REG_SZ; the result is true only if
+					// the value was written
+					success = WinApi.RegSetValueEx(hKey, valueName, 0, 1, data, data.Length) == 0;
 				}
 			}
 			finally

@@ -215,6 +215,9 @@ namespace System.Data.SqlServerCe
 
         public SqlCeConnection Connection { get; set; }
 
+        /// <summary>SQLite runs every command of a connection in its open transaction, so this is only kept.</summary>
+        public SqlCeTransaction Transaction { get; set; }
+
         public SqlCeParameterCollection Parameters
         {
             get { return parameters; }
