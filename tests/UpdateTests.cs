@@ -58,6 +58,12 @@ public class UpdateTests
 
             // Closing after the run starts ticker.exe from the programs' folder.
             Device.Pump(() => device.Get("TickerEXE") != null, 30000);
+
+            // An answer that lists no downloads and no install items completes too.
+            form = Start();
+            Private.Call(form, "ShowMessage", "<root><download/><install/></root>", EventArgs.Empty);
+            Device.Pump(() => device.Dialogs.Count > 1);
+            Assert.Contains("Update completed.", device.Dialogs[1]);
         }
         File.Delete(marker);
         File.Delete(marker + ".exe");

@@ -253,7 +253,7 @@ namespace TorsaLioUpdate
 
 			// Calculate the ratio
 			int iCount = nodesDownload.Count;
-			int iRatio = 100 / iCount;
+			int iRatio = 100 / Math.Max(iCount, 1);
 			
 			// Start downloading
 			bool bDownload = true;
@@ -284,7 +284,7 @@ namespace TorsaLioUpdate
 
 				// Update progress bar ratio
 				iCount = nodesInstall.Count;
-				iRatio = 100 / iCount;
+				iRatio = 100 / Math.Max(iCount, 1);
 
 				foreach(XmlNode node in nodesInstall)
 				{
@@ -399,6 +399,8 @@ namespace TorsaLioUpdate
 		{
 			if(btnFinish.Text == "Cancel")
 			{
+				// Set first, so a callback that the aborts below complete knows it was cancelled
+				bCancel = true;
 				// Abort Web Service
 				if(asyncResult != null)
 				{
@@ -430,7 +432,6 @@ namespace TorsaLioUpdate
 					workerThread = null;
 				}
 				// Change button label
-				bCancel = true;
 				timerUpdates.Enabled = false;
 				lblMessage.Text = "Update cancelled";
 				progBar.Value = 100;
