@@ -63,7 +63,8 @@ public class Device : IDisposable
         {
             foreach (Form f in new List<Form>(OpenForms()))
             {
-                if (f.Modal)
+                // A dialog that already has its result closes by itself.
+                if (f.Modal && f.DialogResult == DialogResult.None)
                 {
                     // Mono's MessageBox draws its text itself and keeps it in msgbox_text.
                     FieldInfo text = f.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
