@@ -72,7 +72,9 @@ public class SyncTests
             "INSERT INTO Feeds (title, xmlUrl) VALUES ('Science', '" + feeds.AddFile("science.xml", "science.xml") + "')",
             "INSERT INTO Feeds (title, xmlUrl) VALUES ('Tech', '" + feeds.AddFile("tech.rdf", "tech.rdf") + "')",
             "INSERT INTO Feeds (title, xmlUrl) VALUES ('Gone', 'http://127.0.0.1:" + Device.ClosedPort() + "/gone.xml')",
-            "INSERT INTO Feeds (title, xmlUrl) VALUES ('Page', '" + feeds.Add("page.html", "<html><body>no feed</body></html>") + "')"))
+            "INSERT INTO Feeds (title, xmlUrl) VALUES ('Page', '" + feeds.Add("page.html", "<html><body>no feed</body></html>") + "')",
+            "INSERT INTO Feeds (title, xmlUrl) VALUES ('Latin', '" + feeds.AddBytes("latin.xml", System.Text.Encoding.GetEncoding("ISO-8859-1").GetBytes(
+                "<?xml version=\"1.0\" encoding=\"ISO-8859-1\"?><rss><channel><title>L</title><item><title>Café crème</title></item></channel></rss>")) + "')"))
         {
             RalvaNex.RalvaNex form = Start();
             Refresh(form);
@@ -87,12 +89,14 @@ public class SyncTests
             Assert.Equal("Mon, 14 Dec 2026 08:00:00 GMT", device.Scalar("SELECT pubdate FROM Feed_Data WHERE title = 'Markets close higher'"));
             Assert.Equal("Summary:<br>A bright comet.<br><br>Visible after dusk all week.", device.Scalar("SELECT description FROM Feed_Data WHERE channel = 2"));
             Assert.Equal("2026-12-14T06:00:00Z", device.Scalar("SELECT pubdate FROM Feed_Data WHERE channel = 3"));
+            // A feed in the encoding its declaration names.
+            Assert.Equal("Café crème", device.Scalar("SELECT title FROM Feed_Data WHERE channel = 6"));
             Assert.Equal("true", device.Get("TickerFeedDataChanged", true));
             Assert.Equal("true", device.Get("RssFeedDataChanged", true));
 
             // The second run gets 304 for every feed: the items stay.
             Refresh(form);
-            Assert.Equal(4L, device.Scalar("SELECT COUNT(*) FROM Feed_Data"));
+            Assert.Equal(5L, device.Scalar("SELECT COUNT(*) FROM Feed_Data"));
             Assert.Contains("Science\r\nStatus: Updated", Log(form));
             form.Close();
         }

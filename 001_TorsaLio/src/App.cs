@@ -244,6 +244,24 @@ namespace TorsaLio
 		}
 
 
+		/// <summary>
+		/// The encoding that an XML declaration at the start of the data names, or UTF-8 when there
+		/// is none or the name is not known. A byte order mark still wins in the reader.
+		/// </summary>
+		private static System.Text.Encoding DeclaredEncoding(byte[] data)
+		{
+			System.Text.RegularExpressions.Match declared = System.Text.RegularExpressions.Regex.Match(System.Text.Encoding.ASCII.GetString(data, 0, Math.Min(data.Length, 200)), @"^[^<]*<\?xml[^>]*encoding\s*=\s*[""']([^""']+)[""']");
+			try
+			{
+				return declared.Success ? System.Text.Encoding.GetEncoding(declared.Groups[1].Value) : System.Text.Encoding.UTF8;
+			}
+			catch (ArgumentException)
+			{
+				return System.Text.Encoding.UTF8;
+			}
+		}
+
+
 		public static XmlDocument DownloadFeed(string path)
 		{
 			HttpWebRequest req = (HttpWebRequest) WebRequest.Create(path);
@@ -252,7 +270,14 @@ namespace TorsaLio
 			req.Timeout = 10000;
 			HttpWebResponse res = (HttpWebResponse) req.GetResponse();
 			Stream stream = res.GetResponseStream();
-			StreamReader sr = new StreamReader(stream);
+			// Read whole first, so the text is decoded in the encoding that the feed's XML
+			// declaration names.
+			MemoryStream bytes = new MemoryStream();
+			byte[] buffer = new byte[4096];
+			for (int read; (read = stream.Read(buffer, 0, buffer.Length)) > 0; )
+				bytes.Write(buffer, 0, read);
+			bytes.Position = 0;
+			StreamReader sr = new StreamReader(bytes, DeclaredEncoding(bytes.ToArray()));
 			string feedUrl = sr.ReadToEnd();
 			sr.Close();
 			stream.Close();

@@ -1345,9 +1345,6 @@ namespace RalvaNex
 				}
 			}
 
-			//Save New ModifiedDate
-			SetModifiedDate(conn, id, lastModified);
-
 			//Update Progress
 			iProgress = (int)Math.Floor(iProgress + dProgress);
 			sProgress = Prefix + "Updating...\r\n\r\n" + Progress;
@@ -1373,9 +1370,11 @@ namespace RalvaNex
 						{
 							DeleteOldFeedData(conn, id);
 							InsertNewFeedData(conn);
-							// The check key is stored only after a successful replace, so a feed
-							// that yielded no items is parsed again on the next refresh.
+							// The check key and the modified date are stored only after a
+							// successful replace, so a feed that yielded no items is downloaded
+							// and parsed again on the next refresh.
 							UpdateCheck(conn, id, chk_update);
+							SetModifiedDate(conn, id, lastModified);
 						}
 					}
 				}
@@ -1393,6 +1392,7 @@ namespace RalvaNex
 							DeleteOldFeedData(conn, id);
 							InsertNewFeedData(conn);
 							UpdateCheck(conn, id, chk_update);
+							SetModifiedDate(conn, id, lastModified);
 						}
 					}
 				}
@@ -1410,6 +1410,7 @@ namespace RalvaNex
 							DeleteOldFeedData(conn, id);
 							InsertNewFeedData(conn);
 							UpdateCheck(conn, id, chk_update);
+							SetModifiedDate(conn, id, lastModified);
 						}
 					}
 				}
@@ -1459,7 +1460,14 @@ namespace RalvaNex
 				if(response.StatusCode == HttpStatusCode.OK)
 				{
 					Stream stream = response.GetResponseStream();
-					StreamReader sr = new StreamReader(stream);
+					// Read whole first, so the text is decoded in the encoding that the feed's
+					// XML declaration names.
+					MemoryStream bytes = new MemoryStream();
+					byte[] buffer = new byte[4096];
+					for(int read; (read = stream.Read(buffer, 0, buffer.Length)) > 0; )
+						bytes.Write(buffer, 0, read);
+					bytes.Position = 0;
+					StreamReader sr = new StreamReader(bytes, DeclaredEncoding(bytes.ToArray()));
 
 					string xmlData = sr.ReadToEnd();
 					sr.Close();
@@ -1515,6 +1523,23 @@ namespace RalvaNex
 			}
 
 			return xmlFeed;
+		}
+
+		/// <summary>
+		/// The encoding that an XML declaration at the start of the data names, or UTF-8 when there
+		/// is none or the name is not known. A byte order mark still wins in the reader.
+		/// </summary>
+		private static Encoding DeclaredEncoding(byte[] data)
+		{
+			System.Text.RegularExpressions.Match declared = System.Text.RegularExpressions.Regex.Match(Encoding.ASCII.GetString(data, 0, Math.Min(data.Length, 200)), @"^[^<]*<\?xml[^>]*encoding\s*=\s*[""']([^""']+)[""']");
+			try
+			{
+				return declared.Success ? Encoding.GetEncoding(declared.Groups[1].Value) : Encoding.UTF8;
+			}
+			catch(ArgumentException)
+			{
+				return Encoding.UTF8;
+			}
 		}
 
 		private XmlNamespaceManager CreateNsMgr(XmlDocument doc, string prefix)
@@ -2148,7 +2173,7 @@ namespace RalvaNex
 									}
 									else //Country Node
 									{
-										XmlNode country_node = oldConfigXml.SelectSingleNode("//country[@name='" + new_country_node.Attributes["name"].Value + "']");
+										XmlNode country_node = oldConfigXml.SelectSingleNode("//country[@name=" + XPathString(new_country_node.Attributes["name"].Value) + "]");
 										if(country_node != null)
 										{
 											//Country Exist in Old Config.xml	
@@ -2374,9 +2399,10 @@ namespace RalvaNex
 			ads.Append(@"<?xml version=""1.0"" encoding=""utf-8"" ?><root>");
 			for(int i = 0; i < aryAds.Count; i++)
 			{
-				doc = LoadXml(CombineInFolder(DataPath, aryAds[i].ToString()));
-				if(doc != null)
+				XmlDocument adsDoc = LoadXml(CombineInFolder(DataPath, aryAds[i].ToString()));
+				if(adsDoc != null)
 				{
+					doc = adsDoc;
 					ads.Append(doc.DocumentElement.InnerXml);
 				}
 			}
@@ -2398,9 +2424,10 @@ namespace RalvaNex
 			pics.Append(@"<?xml version=""1.0"" encoding=""utf-8"" ?><root>");
 			for(int i = 0; i < aryPics.Count; i++)
 			{
-				doc = LoadXml(CombineInFolder(DataPath, aryPics[i].ToString()));
-				if(doc != null)
+				XmlDocument picsDoc = LoadXml(CombineInFolder(DataPath, aryPics[i].ToString()));
+				if(picsDoc != null)
 				{
+					doc = picsDoc;
 					pics.Append(doc.DocumentElement.InnerXml);
 				}
 			}
@@ -2765,9 +2792,20 @@ namespace RalvaNex
 			return true;
 		}
 
+		/// <summary>
+		/// Quotes a country name as an XPath string literal. XPath has no escapes, so a name with an
+		/// apostrophe goes in double quotes, and one with both kinds is joined with concat().
+		/// </summary>
+		private static string XPathString(string value)
+		{
+			if(value.IndexOf('\'') < 0) return "'" + value + "'";
+			if(value.IndexOf('"') < 0) return "\"" + value + "\"";
+			return "concat('" + value.Replace("'", "', \"'\", '") + "')";
+		}
+
 		private void DeleteOldFiles(string countryName, XmlDocument oldDoc)
 		{
-			XmlNode country_node = oldDoc.SelectSingleNode("//country[@name='" + countryName + "']");
+			XmlNode country_node = oldDoc.SelectSingleNode("//country[@name=" + XPathString(countryName) + "]");
 			// Only called with names taken from the old config, so country_node is expected to
 			// exist.
 			XmlNode opml_node = country_node.SelectSingleNode("opml");

@@ -33,9 +33,8 @@ namespace RalvaNex
                 byte[] valueData = GetValue(rootKey, keyName, valueName);
                 if (valueData != null)
                 {
-                    // The whole buffer is decoded, so a stored terminating null stays at the end
-                    // of the string.
-                    data = Encoding.Unicode.GetString(valueData, 0, valueData.Length);
+                    // The whole buffer is decoded, and a stored terminating null is dropped.
+                    data = Encoding.Unicode.GetString(valueData, 0, valueData.Length).TrimEnd('\0');
                 }
             }
             catch
@@ -139,10 +138,8 @@ namespace RalvaNex
                 byte[] str = ConvertStringToByteArray(valueData);
                 if (Registry.WinApi.RegCreateKeyEx((uint)rootKey, keyName, 0, null, 0, 0, null, out handle, out disposition) == 0)
                 {
-                    // Success reflects only the key creation; the result of writing the value is
-                    // not checked.
-                    Registry.WinApi.RegSetValueEx(handle, valueName, 0, 0, str, str.Length);
-                    result = true;
+                    // Written as type 1, REG_SZ; success means the value was written.
+                    result = Registry.WinApi.RegSetValueEx(handle, valueName, 0, 1, str, str.Length) == 0;
                 }
             }
             finally
