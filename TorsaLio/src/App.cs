@@ -123,7 +123,7 @@ namespace TorsaLio
 			{
 				// 76800 is the area of 240x320, so that screen gives 1.0: 480x640 = 307200 gives
 				// 307200/76800 = 4, and the square root is 2.0; 600x800 gives 2.5.
-				return (float) Math.Sqrt((double) (Screen.PrimaryScreen.Bounds.Width * Screen.PrimaryScreen.Bounds.Height / 76800.0));
+				return (float) Math.Sqrt(Screen.PrimaryScreen.Bounds.Width * Screen.PrimaryScreen.Bounds.Height / 76800.0);
 			}
 		}
 
@@ -278,20 +278,20 @@ namespace TorsaLio
 				bytes.Write(buffer, 0, read);
 			bytes.Position = 0;
 			StreamReader sr = new StreamReader(bytes, DeclaredEncoding(bytes.ToArray()));
-			string feedUrl = sr.ReadToEnd();
+			string feedText = sr.ReadToEnd();
 			sr.Close();
 			stream.Close();
 			req.Abort();
 			res.Close();
 
 			// strip down
-			int index = feedUrl.IndexOf("<rss");
+			int index = feedText.IndexOf("<rss");
 			if (index == -1)
 			{
-				index = feedUrl.IndexOf("<feed");
+				index = feedText.IndexOf("<feed");
 				if (index == -1)
 				{
-					index = feedUrl.IndexOf("<rdf:RDF");
+					index = feedText.IndexOf("<rdf:RDF");
 					if (index == -1)
 					{
 						throw new Exception("Invalid file format.");
@@ -303,7 +303,7 @@ namespace TorsaLio
 			XmlDocument doc = new XmlDocument();
 			// A UTF-8 declaration is prepended because the original one was cut off. The text has
 			// already been decoded into a string, so this declaration only satisfies the parser.
-			doc.LoadXml(@"<?xml version=""1.0"" encoding=""utf-8"" ?>" + feedUrl.Substring(index));
+			doc.LoadXml(@"<?xml version=""1.0"" encoding=""utf-8"" ?>" + feedText.Substring(index));
 			return doc;	
 		}
 
@@ -753,8 +753,7 @@ namespace TorsaLio
 			cmd.CommandText = "SELECT id FROM Feeds WHERE xmlUrl = @xmlUrl";
 			cmd.Parameters.Clear();
 			cmd.Parameters.Add("@xmlUrl", xmlUrl);
-			string feedId = cmd.ExecuteScalar().ToString();
-			return Int32.Parse(feedId);
+			return Int32.Parse(cmd.ExecuteScalar().ToString());
 		}
 
 
@@ -839,8 +838,7 @@ namespace TorsaLio
 				W3CDateTime dt = W3CDateTime.Parse(date);
 				// The date is converted to UTC and written in RFC 822 style, for example "Mon, 5
 				// Jan 2004 9:05 GMT". An unparsable date is returned unchanged.
-				string result = dt.ToUniversalTime().ToString("ddd, d MMM yyyy H':'mm 'GMT'");
-				return result;
+				return dt.ToUniversalTime().ToString("ddd, d MMM yyyy H':'mm 'GMT'");
 			}
 			catch
 			{

@@ -848,84 +848,84 @@ namespace TorsaLio
 			SetWidth();
 
 			// 
-			// TextCell1
+			// txtId
 			// 
 			this.txtId.Bounds = new System.Drawing.Rectangle(0,0,0,0);
 			this.txtId.CellSource.ColumnName = "id";
 			// 
-			// TextCell2
+			// txtTitle
 			// 
 			this.txtTitle.TextFont = new System.Drawing.Font("Tahoma", 8F, System.Drawing.FontStyle.Bold);
 			this.txtTitle.CellSource.ColumnName = "title";
 			// 
-			// TextCell3
+			// txtDate
 			// 
 			this.txtDate.ForeColor = System.Drawing.Color.Gray;
 			this.txtDate.CellSource.ColumnName = "pubdate";
 			
 			// 
-			// TextCell4
+			// txtEnclosure
 			// 
 			this.txtEnclosure.ForeColor = System.Drawing.Color.Orange;
 			this.txtEnclosure.CellSource.ColumnName = "enclosure";
 			// 
-			// RowTemplate1
+			// rowTemplate
 			// 
 			this.rowTemplate.CellTemplates.Add(this.txtId);
 			this.rowTemplate.CellTemplates.Add(this.txtTitle);
 			this.rowTemplate.CellTemplates.Add(this.txtDate);
 			this.rowTemplate.CellTemplates.Add(this.txtEnclosure);			
 			// 
-			// TextCell1
+			// txtId1
 			// 
 			this.txtId1.Bounds = new System.Drawing.Rectangle(0,0,0,0);
 			this.txtId1.CellSource.ColumnName = "id";
 			// 
-			// TextCell2
+			// txtTitle1
 			// 
 			this.txtTitle1.TextFont = new System.Drawing.Font("Tahoma", 8F, System.Drawing.FontStyle.Bold);
 			this.txtTitle1.CellSource.ColumnName = "title";
 			// 
-			// TextCell3
+			// txtDate1
 			// 
 			this.txtDate1.ForeColor = System.Drawing.Color.Gray;
 			this.txtDate1.CellSource.ColumnName = "pubdate";
 			
 			// 
-			// TextCell4
+			// txtEnclosure1
 			// 
 			this.txtEnclosure1.ForeColor = System.Drawing.Color.Orange;
 			this.txtEnclosure1.CellSource.ColumnName = "enclosure";
 			// 
-			// RowTemplate1
+			// rowTemplate1
 			// 
 			this.rowTemplate1.CellTemplates.Add(this.txtId1);
 			this.rowTemplate1.CellTemplates.Add(this.txtTitle1);
 			this.rowTemplate1.CellTemplates.Add(this.txtDate1);
 			this.rowTemplate1.CellTemplates.Add(this.txtEnclosure1);			
 			// 
-			// TextCell1
+			// txtId2
 			// 
 			this.txtId2.Bounds = new System.Drawing.Rectangle(0,0,0,0);
 			this.txtId2.CellSource.ColumnName = "id";
 			// 
-			// TextCell2
+			// txtTitle2
 			// 
 			this.txtTitle2.TextFont = new System.Drawing.Font("Tahoma", 8F, System.Drawing.FontStyle.Bold);
 			this.txtTitle2.CellSource.ColumnName = "title";
 			// 
-			// TextCell3
+			// txtDate2
 			// 
 			this.txtDate2.ForeColor = System.Drawing.Color.Gray;
 			this.txtDate2.CellSource.ColumnName = "pubdate";
 			
 			// 
-			// TextCell4
+			// txtEnclosure2
 			// 
 			this.txtEnclosure2.ForeColor = System.Drawing.Color.Orange;
 			this.txtEnclosure2.CellSource.ColumnName = "enclosure";
 			// 
-			// RowTemplate1
+			// rowTemplate2
 			// 
 			this.rowTemplate2.CellTemplates.Add(this.txtId2);
 			this.rowTemplate2.CellTemplates.Add(this.txtTitle2);
@@ -933,84 +933,84 @@ namespace TorsaLio
 			this.rowTemplate2.CellTemplates.Add(this.txtEnclosure2);
 
 			// 
-			// TextCell1
+			// txtIdS
 			// 
 			this.txtIdS.Bounds = new System.Drawing.Rectangle(0,0,0,0);
 			this.txtIdS.CellSource.ColumnName = "id";
 			// 
-			// TextCell2
+			// txtTitleS
 			// 
 			this.txtTitleS.TextFont = new System.Drawing.Font("Tahoma", 8F, System.Drawing.FontStyle.Bold);
 			this.txtTitleS.CellSource.ColumnName = "title";
 			// 
-			// TextCell3
+			// txtDateS
 			// 
 			this.txtDateS.CellSource.ColumnName = "pubdate";
 			
 			// 
-			// TextCell4
+			// txtEnclosureS
 			// 
 			this.txtEnclosureS.CellSource.ColumnName = "enclosure";
 			this.rowTemplateS.BackColor = System.Drawing.SystemColors.Highlight;
 			this.rowTemplateS.ForeColor = System.Drawing.SystemColors.HighlightText;
 			// 
-			// RowTemplate1
+			// rowTemplateS
 			// 
 			this.rowTemplateS.CellTemplates.Add(this.txtIdS);
 			this.rowTemplateS.CellTemplates.Add(this.txtTitleS);
 			this.rowTemplateS.CellTemplates.Add(this.txtDateS);
 			this.rowTemplateS.CellTemplates.Add(this.txtEnclosureS);			
 			// 
-			// TextCell1
+			// txtIdS1
 			// 
 			this.txtIdS1.Bounds = new System.Drawing.Rectangle(0,0,0,0);
 			this.txtIdS1.CellSource.ColumnName = "id";
 			// 
-			// TextCell2
+			// txtTitleS1
 			// 
 			this.txtTitleS1.TextFont = new System.Drawing.Font("Tahoma", 8F, System.Drawing.FontStyle.Bold);
 			this.txtTitleS1.CellSource.ColumnName = "title";
 			// 
-			// TextCell3
+			// txtDateS1
 			// 
 			this.txtDateS1.CellSource.ColumnName = "pubdate";
 			
 			// 
-			// TextCell4
+			// txtEnclosureS1
 			// 
 			this.txtEnclosureS1.CellSource.ColumnName = "enclosure";
 			this.rowTemplateS1.BackColor = System.Drawing.SystemColors.Highlight;
 			this.rowTemplateS1.ForeColor = System.Drawing.SystemColors.HighlightText;
 			// 
-			// RowTemplate1
+			// rowTemplateS1
 			// 
 			this.rowTemplateS1.CellTemplates.Add(this.txtIdS1);
 			this.rowTemplateS1.CellTemplates.Add(this.txtTitleS1);
 			this.rowTemplateS1.CellTemplates.Add(this.txtDateS1);
 			this.rowTemplateS1.CellTemplates.Add(this.txtEnclosureS1);			
 			// 
-			// TextCell1
+			// txtIdS2
 			// 
 			this.txtIdS2.Bounds = new System.Drawing.Rectangle(0,0,0,0);
 			this.txtIdS2.CellSource.ColumnName = "id";
 			// 
-			// TextCell2
+			// txtTitleS2
 			// 
 			this.txtTitleS2.TextFont = new System.Drawing.Font("Tahoma", 8F, System.Drawing.FontStyle.Bold);
 			this.txtTitleS2.CellSource.ColumnName = "title";
 			// 
-			// TextCell3
+			// txtDateS2
 			// 
 			this.txtDateS2.CellSource.ColumnName = "pubdate";
 			
 			// 
-			// TextCell4
+			// txtEnclosureS2
 			// 
 			this.txtEnclosureS2.CellSource.ColumnName = "enclosure";
 			this.rowTemplateS2.BackColor = System.Drawing.SystemColors.Highlight;
 			this.rowTemplateS2.ForeColor = System.Drawing.SystemColors.HighlightText;
 			// 
-			// RowTemplate1
+			// rowTemplateS2
 			// 
 			this.rowTemplateS2.CellTemplates.Add(this.txtIdS2);
 			this.rowTemplateS2.CellTemplates.Add(this.txtTitleS2);
@@ -1041,7 +1041,7 @@ namespace TorsaLio
 			this.advList.LostFocus += new System.EventHandler(this.advList_LostFocus);
 
 			// 
-			// Panel2
+			// pnlAdvList
 			// 
 			this.pnlAdvList.Controls.Add(this.advList);			
 			this.pnlAdvList.ResumeLayout(false);

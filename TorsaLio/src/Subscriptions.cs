@@ -911,12 +911,12 @@ namespace TorsaLio
 		private DataTable GetFolders()
 		{
 			SqlCeConnection myConn = new SqlCeConnection(Database.ConnString);
-			SqlCeDataAdapter myCmd = new SqlCeDataAdapter("SELECT id, name FROM Folders", myConn);
+			SqlCeDataAdapter myAdapter = new SqlCeDataAdapter("SELECT id, name FROM Folders", myConn);
 			DataTable tbl = new DataTable();
 
 			try
 			{
-				myCmd.Fill(tbl);
+				myAdapter.Fill(tbl);
 				return tbl;
 			}
 			catch (SqlCeException sqlex)
@@ -945,11 +945,11 @@ namespace TorsaLio
 			finally
 			{
 				// The adapter's select command is disposed separately from the adapter itself.
-				if (myCmd.SelectCommand != null)
+				if (myAdapter.SelectCommand != null)
 				{
-					myCmd.SelectCommand.Dispose();
+					myAdapter.SelectCommand.Dispose();
 				}
-				myCmd.Dispose();
+				myAdapter.Dispose();
 				myConn.Dispose();
 			}
 		}
@@ -1264,10 +1264,10 @@ namespace TorsaLio
 					xmlCat = App.LoadXml(App.DataPath + aryList[i].ToString());
 					if (xmlCat != null)
 					{
-						XmlNode xnOpml = xmlCat.DocumentElement.SelectSingleNode("body");
-						if (xnOpml != null)
+						XmlNode xnBody = xmlCat.DocumentElement.SelectSingleNode("body");
+						if (xnBody != null)
 						{
-							stb.Append(xnOpml.InnerXml);
+							stb.Append(xnBody.InnerXml);
 						}
 					}
 				}
@@ -1786,8 +1786,8 @@ namespace TorsaLio
 			// decide whether a run is still active.
 			bAdding = true;
 
-			string sOldProg = sXmlUrl + "\r\nStatus: ";
-			sProgress = sOldProg + "Processing...";
+			string sPrefix = sXmlUrl + "\r\nStatus: ";
+			sProgress = sPrefix + "Processing...";
 			iProgress = 20;
 			// Worker code must not touch controls directly. Invoke runs the update on the UI
 			// thread and waits for it, so iProgress and sProgress are read before the worker
@@ -1832,7 +1832,7 @@ namespace TorsaLio
 							if (sqlex.NativeError == 25016)
 							{
 								iProgress = 100;
-								sProgress = sOldProg + "The feed already exists";
+								sProgress = sPrefix + "The feed already exists";
 								this.Invoke(new EventHandler(Progress_Changed));
 								this.Invoke(new EventHandler(Progress_Completed));
 								bAdding = false;
@@ -1879,7 +1879,7 @@ namespace TorsaLio
 							if (sqlex.NativeError == 25016)
 							{
 								iProgress = 100;
-								sProgress = sOldProg + "The feed already exists";
+								sProgress = sPrefix + "The feed already exists";
 								this.Invoke(new EventHandler(Progress_Changed));
 								this.Invoke(new EventHandler(Progress_Completed));
 								bAdding = false;
@@ -1925,7 +1925,7 @@ namespace TorsaLio
 							if (sqlex.NativeError == 25016)
 							{
 								iProgress = 100;
-								sProgress = sOldProg + "The feed already exists";
+								sProgress = sPrefix + "The feed already exists";
 								this.Invoke(new EventHandler(Progress_Changed));
 								this.Invoke(new EventHandler(Progress_Completed));
 								bAdding = false;
@@ -1955,7 +1955,7 @@ namespace TorsaLio
 			catch
 			{
 				iProgress = 100;
-				sProgress = sOldProg + "Unable to add";
+				sProgress = sPrefix + "Unable to add";
 				this.Invoke(new EventHandler(Progress_Changed));
 				this.Invoke(new EventHandler(Progress_Completed));
 				bAdding = false;
@@ -1963,7 +1963,7 @@ namespace TorsaLio
 			}
 
 			iProgress = 100;
-			sProgress = sOldProg + "Added";
+			sProgress = sPrefix + "Added";
 			this.Invoke(new EventHandler(Progress_Changed));
 			this.Invoke(new EventHandler(Progress_Completed));
 			bAdding = false;
@@ -1980,7 +1980,7 @@ namespace TorsaLio
 			// one or more.
 			dProgress = (100.0 / (aryFeedTitle.Count * 3.0));
 
-			DateTime dtk = DateTime.Now;
+			DateTime date = DateTime.Now;
 			
 			using (SqlCeConnection conn = new SqlCeConnection(Database.ConnString))
 			{
@@ -1988,7 +1988,7 @@ namespace TorsaLio
 
 				for (int i = 0; i < aryFeedTitle.Count; i++)
 				{
-					InsertFeed(conn, sFolderId, aryFeedTitle[i].ToString(), aryFeedUrl[i].ToString(), dtk);
+					InsertFeed(conn, sFolderId, aryFeedTitle[i].ToString(), aryFeedUrl[i].ToString(), date);
 				}
 			
 				conn.Close();
@@ -2004,11 +2004,11 @@ namespace TorsaLio
 			string sOldProg = sProgress;
 
 			// Show progress
-			string sOldProg2 = title + "\r\nStatus: ";
+			string sPrefix = title + "\r\nStatus: ";
 			// The newest feed's status goes on top and the log kept in sOldProg goes below it.
 			// Each later status line of this feed is rebuilt from the same sOldProg, so only one
 			// line per feed stays in the log.
-			sProgress = sOldProg2 + "Downloading...\r\n\r\n" + sOldProg;
+			sProgress = sPrefix + "Downloading...\r\n\r\n" + sOldProg;
 			this.Invoke(new EventHandler(Progress_Changed));
 
 			string sTitle = string.Empty;
@@ -2030,7 +2030,7 @@ namespace TorsaLio
 				// A failed download skips the insert and item steps, so all three of this feed's
 				// steps are added at once. This keeps the following feeds on the same scale.
 				iProgress = (int) Math.Floor(iProgress + (dProgress * 3.0));
-				sProgress = sOldProg2 + "Cannot connect to " + xmlUrl + "\r\n\r\n" + sOldProg;
+				sProgress = sPrefix + "Cannot connect to " + xmlUrl + "\r\n\r\n" + sOldProg;
 
 				this.Invoke(new EventHandler(Progress_Changed));
 				return;
@@ -2038,7 +2038,7 @@ namespace TorsaLio
 
 			// Show progress
 			iProgress = (int) Math.Floor(iProgress + dProgress);
-			sProgress = sOldProg2 + "Processing...\r\n\r\n" + sOldProg;
+			sProgress = sPrefix + "Processing...\r\n\r\n" + sOldProg;
 			this.Invoke(new EventHandler(Progress_Changed));
 
 			try
@@ -2064,7 +2064,7 @@ namespace TorsaLio
 							// A duplicate skips the insert and item steps, so the two remaining
 							// steps are added here.
 							iProgress = (int) Math.Floor(iProgress + (dProgress * 2.0));
-							sProgress = sOldProg2 + "The feed already exists\r\n\r\n" + sOldProg;
+							sProgress = sPrefix + "The feed already exists\r\n\r\n" + sOldProg;
 							this.Invoke(new EventHandler(Progress_Changed));
 							return;
 						}
@@ -2101,7 +2101,7 @@ namespace TorsaLio
 						if (sqlex.NativeError == 25016)
 						{
 							iProgress = (int) Math.Floor(iProgress + (dProgress * 2.0));
-							sProgress = sOldProg2 + "The feed already exists\r\n\r\n" + sOldProg;
+							sProgress = sPrefix + "The feed already exists\r\n\r\n" + sOldProg;
 							this.Invoke(new EventHandler(Progress_Changed));
 							return;
 						}
@@ -2138,7 +2138,7 @@ namespace TorsaLio
 						if (sqlex.NativeError == 25016)
 						{
 							iProgress = (int) Math.Floor(iProgress + (dProgress * 2.0));
-							sProgress = sOldProg2 + "The feed already exists\r\n\r\n" + sOldProg;
+							sProgress = sPrefix + "The feed already exists\r\n\r\n" + sOldProg;
 							this.Invoke(new EventHandler(Progress_Changed));
 							return;
 						}
@@ -2165,13 +2165,13 @@ namespace TorsaLio
 			catch
 			{
 				iProgress = (int) Math.Floor(iProgress + (dProgress));
-				sProgress = sOldProg2 + "Unable to add\r\n\r\n" + sOldProg;
+				sProgress = sPrefix + "Unable to add\r\n\r\n" + sOldProg;
 				this.Invoke(new EventHandler(Progress_Changed));
 				return;
 			}
 
 			iProgress = (int) Math.Floor(iProgress + dProgress);
-			sProgress = sOldProg2 + "Added\r\n\r\n" + sOldProg;
+			sProgress = sPrefix + "Added\r\n\r\n" + sOldProg;
 			this.Invoke(new EventHandler(Progress_Changed));
 		}
 
