@@ -256,17 +256,17 @@ namespace TorsaLioUpdate
 			int iRatio = 100 / Math.Max(iCount, 1);
 			
 			// Start downloading
-			bool bDownload = true;
+			bool bSuccess = true;
 			foreach(XmlNode node in nodesDownload)
 			{
-				if(!bDownload)
+				if(!bSuccess)
 					break;
 
 				// Get file to download
 				string sFile = node.InnerText.Trim();
 				// Start downloading
 				if(sFile != string.Empty)
-					bDownload = DownloadFileBinary(sFile);
+					bSuccess = DownloadFileBinary(sFile);
 
 				// Update progress bar
 				iProgBarValue += iRatio;
@@ -275,7 +275,7 @@ namespace TorsaLioUpdate
 			
 			this.Invoke(new EventHandler(UpdateProgressBarValue), new object[] {"100", EventArgs.Empty});			
 
-			if(bDownload)
+			if(bSuccess)
 			{
 				// Start our installations
 				// Reset progress bar
@@ -288,14 +288,14 @@ namespace TorsaLioUpdate
 
 				foreach(XmlNode node in nodesInstall)
 				{
-					if(!bDownload)
+					if(!bSuccess)
 						break;
 
 					// Get file to install
 					string sFile = node.InnerText.Trim();
 					// Start installation
 					if(sFile != string.Empty)
-						bDownload = StartProcess(sFile);
+						bSuccess = StartProcess(sFile);
 
 					// Update progress bar
 					iProgBarValue += iRatio;
@@ -304,7 +304,7 @@ namespace TorsaLioUpdate
 
 				this.Invoke(new EventHandler(UpdateProgressBarValue), new object[] {"100", EventArgs.Empty});			
 
-				if(bDownload)
+				if(bSuccess)
 					this.Invoke(new EventHandler(ShowSuccessMessage));
 				else
 					this.Invoke(new EventHandler(ShowFailedMessage));
@@ -317,14 +317,14 @@ namespace TorsaLioUpdate
 				Directory.Delete(sPath, true);
 		}
 
-		private bool StartProcess(string steps)
+		private bool StartProcess(string file)
 		{
 			bool bReturn = false;
 			try
 			{
 				// Launch installer and wait for it to finish
 				mProcess = new Process();
-				mProcess.StartInfo.FileName = sPath + "\\" + steps;
+				mProcess.StartInfo.FileName = sPath + "\\" + file;
 			    mProcess.Start();	
 
 				mProcess.WaitForExit();
