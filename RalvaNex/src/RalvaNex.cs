@@ -571,16 +571,16 @@ namespace RalvaNex
 					feeds = new DataTable();
 					da.Fill(feeds);
 
-					foreach(DataRow wr in feeds.Rows)
+					foreach(DataRow feedRow in feeds.Rows)
 					{
-						tv_refresh = wr["refresh"].ToString();
+						tv_refresh = feedRow["refresh"].ToString();
 
 						feedRecord = new string[3];
-						feedRecord[0] = wr["id"].ToString();
+						feedRecord[0] = feedRow["id"].ToString();
 						feedRecord[1] = tv_refresh;
-						feedRecord[2] = wr["xmlUrl"].ToString();
+						feedRecord[2] = feedRow["xmlUrl"].ToString();
 
-						feedNode = folderNode.Nodes.Add(wr["title"].ToString());
+						feedNode = folderNode.Nodes.Add(feedRow["title"].ToString());
 						feedNode.Tag = feedRecord;
 
 						if(tv_refresh == "T")
@@ -998,9 +998,9 @@ namespace RalvaNex
 				if(e.Node.Parent != null)
 				{
 					bool isChecked = false;
-					foreach(TreeNode folderNode in e.Node.Parent.Nodes)
+					foreach(TreeNode siblingNode in e.Node.Parent.Nodes)
 					{
-						if(folderNode.Checked)
+						if(siblingNode.Checked)
 						{
 							isChecked = true;
 							break;
@@ -1032,7 +1032,7 @@ namespace RalvaNex
 			btnRefresh.Enabled = false;
 		}
 
-		private void StartUpdate(bool MsgBox)
+		private void StartUpdate(bool showMsgBox)
 		{
 			// A refresh already running is left alone; the request is dropped, not queued.
 			if(!bUpdating)
@@ -1055,7 +1055,7 @@ namespace RalvaNex
 					updateThread = null;
 				}
 
-				bMsgBox = MsgBox;
+				bMsgBox = showMsgBox;
 				updateThread = new System.Threading.Thread(new System.Threading.ThreadStart(UpdateFeeds));
 				updateThread.IsBackground = true;
 				updateThread.Start();
@@ -1092,8 +1092,7 @@ namespace RalvaNex
 
 				aryFeeds.Clear();
 
-				string[] ff_tag;
-				string[] fn_tag;
+				string[] tag;
 				string[] data;
 				foreach(TreeNode folderNode in tvSelection.Nodes)
 				{
@@ -1105,12 +1104,12 @@ namespace RalvaNex
 							//Feed
 							if(feedNode.Checked)
 							{
-								ff_tag = (string[])feedNode.Tag;
+								tag = (string[])feedNode.Tag;
 
 								data = new string[3];
-								data[0] = ff_tag[0];
+								data[0] = tag[0];
 								data[1] = feedNode.Text;
-								data[2] = ff_tag[2];
+								data[2] = tag[2];
 								aryFeeds.Add(data);
 							}
 						}
@@ -1120,12 +1119,12 @@ namespace RalvaNex
 					{
 						if(folderNode.Checked)
 						{
-							fn_tag = (string[])folderNode.Tag;
+							tag = (string[])folderNode.Tag;
 
 							data = new string[3];
-							data[0] = fn_tag[0];
+							data[0] = tag[0];
 							data[1] = folderNode.Text;
-							data[2] = fn_tag[2];
+							data[2] = tag[2];
 							aryFeeds.Add(data);
 						}
 					}
@@ -1181,7 +1180,7 @@ namespace RalvaNex
 					conn.Open();
 
 					string[] feed;
-					int title_channel;
+					int feedId;
 					// One bad feed, for example an unparsable id or a failed query, is skipped so
 					// the rest still refresh.
 					for(int c = 0; c < aryFeeds.Count; c++)
@@ -1189,8 +1188,8 @@ namespace RalvaNex
 						try
 						{
 							feed = (string[])aryFeeds[c];
-							title_channel = int.Parse(feed[0]);
-							UpdateFeedData(conn, title_channel, feed[1], feed[2], created);
+							feedId = int.Parse(feed[0]);
+							UpdateFeedData(conn, feedId, feed[1], feed[2], created);
 						}
 						catch
 						{
@@ -2018,9 +2017,9 @@ namespace RalvaNex
 			try
 			{
 				//Save Size in MB
-				decimal kbb = decimal.Parse(enclosure_length);
-				kbb = decimal.Round(kbb / 1000000, 2);
-				enclosure_length = kbb.ToString() + "MB";
+				decimal size = decimal.Parse(enclosure_length);
+				size = decimal.Round(size / 1000000, 2);
+				enclosure_length = size.ToString() + "MB";
 			}
 			catch
 			{
@@ -2661,7 +2660,7 @@ namespace RalvaNex
 					XmlNodeList new_pictures = newDoc.DocumentElement.ChildNodes;
 
 					string new_name;
-					XmlNode new_node;
+					XmlNode old_pics_node;
 					string url;
 					string NewPath;
 
@@ -2671,16 +2670,16 @@ namespace RalvaNex
 						// The name is put straight into the XPath literal. A name containing an
 						// apostrophe makes SelectSingleNode throw, which the Synchronize catch
 						// reports as "Unable to synchronize".
-						new_node = oldDoc.SelectSingleNode(@"//file[@name='" + new_name + "']");
+						old_pics_node = oldDoc.SelectSingleNode(@"//file[@name='" + new_name + "']");
 					
-						if(new_node != null)
+						if(old_pics_node != null)
 						{
 							unMatch.Remove(new_name);
 
 							NewPath = CombineInFolder(ImgPath, new_name);
 							// An image is downloaded again only if its update stamp changed or its
 							// file is missing.
-							if(!IsUpdated(new_pics_node, new_node) && File.Exists(NewPath))
+							if(!IsUpdated(new_pics_node, old_pics_node) && File.Exists(NewPath))
 							{
 								//Same, Do Not Download
 								continue;
@@ -2698,8 +2697,8 @@ namespace RalvaNex
 						{
 							//New Picture, Download
 							url = new_pics_node.Attributes["url"].Value;
-							string NewPath2 = CombineInFolder(ImgPath, new_name);
-							if(!DownloadPicture(url, NewPath2))
+							NewPath = CombineInFolder(ImgPath, new_name);
+							if(!DownloadPicture(url, NewPath))
 							{
 								return false;
 							}

@@ -135,11 +135,11 @@ namespace RalvaNex
 
             try
             {
-                byte[] str = ConvertStringToByteArray(valueData);
+                byte[] bytes = ConvertStringToByteArray(valueData);
                 if (Registry.WinApi.RegCreateKeyEx((uint)rootKey, keyName, 0, null, 0, 0, null, out handle, out disposition) == 0)
                 {
                     // Written as type 1, REG_SZ; success means the value was written.
-                    result = Registry.WinApi.RegSetValueEx(handle, valueName, 0, 1, str, str.Length) == 0;
+                    result = Registry.WinApi.RegSetValueEx(handle, valueName, 0, 1, bytes, bytes.Length) == 0;
                 }
             }
             finally
