@@ -259,10 +259,10 @@ namespace WellaTec
                 if (flag == "P")
                 {
                     Cursor.Current = Cursors.WaitCursor;
-                    Browser fnB = new Browser(id.Remove(0, 1), "P");
+                    Browser browser = new Browser(id.Remove(0, 1), "P");
                     Cursor.Current = Cursors.Default;
-                    fnB.ShowDialog();
-                    fnB.Dispose();
+                    browser.ShowDialog();
+                    browser.Dispose();
                 }
                 else if (flag == "L")
                 {
@@ -271,18 +271,18 @@ namespace WellaTec
                 else if (flag == "A")
                 {
                     Cursor.Current = Cursors.WaitCursor;
-                    Browser b = new Browser(id, "A");
+                    Browser browser = new Browser(id, "A");
                     Cursor.Current = Cursors.Default;
-                    b.ShowDialog();
-                    b.Dispose();
+                    browser.ShowDialog();
+                    browser.Dispose();
                 }
                 else
                 {
                     Cursor.Current = Cursors.WaitCursor;
-                    Browser b = new Browser(id, "N");
+                    Browser browser = new Browser(id, "N");
                     Cursor.Current = Cursors.Default;
-                    b.ShowDialog();
-                    b.Dispose();
+                    browser.ShowDialog();
+                    browser.Dispose();
                 }
             }
             catch

@@ -10,8 +10,8 @@ namespace WellaTec
  class Database
  {
     public static string DefaultName =    "torsalio.sdf";
-    private static string DefaultDir1 =   @"\Storage Card\Program Files\TorsaLio";
-    private static string DefaultDir2 =   @"\Program Files\TorsaLio";
+    private static string StorageCardDir = @"\Storage Card\Program Files\TorsaLio";
+    private static string DeviceDir = @"\Program Files\TorsaLio";
     private static string Password =      "DATABASE_PASSWORD_PLACEHOLDER";
     private static string Template =      "temp.dat";
     public static string DataSource =     String.Empty;
@@ -59,23 +59,23 @@ namespace WellaTec
     {
      if (Directory.Exists(@"\Storage Card"))
      {
-      if (!Directory.Exists(DefaultDir1))
+      if (!Directory.Exists(StorageCardDir))
       {
-       Directory.CreateDirectory(DefaultDir1);
+       Directory.CreateDirectory(StorageCardDir);
       }
 
-      if (Create((DefaultDir1 + "\\" + DefaultName), false)) return true;
-      else return Create((DefaultDir1 + "\\" + DefaultName), true);
+      if (Create((StorageCardDir + "\\" + DefaultName), false)) return true;
+      else return Create((StorageCardDir + "\\" + DefaultName), true);
      }
      else
      {
-      if (!Directory.Exists(DefaultDir2))
+      if (!Directory.Exists(DeviceDir))
       {
-       Directory.CreateDirectory(DefaultDir2);
+       Directory.CreateDirectory(DeviceDir);
       }
 
-      if (Create((DefaultDir2 + "\\" + DefaultName), false)) return true;
-      else return Create((DefaultDir2 + "\\" + DefaultName), true);
+      if (Create((DeviceDir + "\\" + DefaultName), false)) return true;
+      else return Create((DeviceDir + "\\" + DefaultName), true);
      }
     }
 
@@ -83,7 +83,7 @@ namespace WellaTec
     {
      try
      {
-      if ((overwrite==true) || (!System.IO.File.Exists(file)))
+      if (overwrite || (!System.IO.File.Exists(file)))
       {
        System.IO.File.Copy((App.Path + "\\" + Template), file, true);
       }
@@ -112,11 +112,11 @@ namespace WellaTec
 
     private static bool Connect(string file)
     {
-     SqlCeConnection connX = new SqlCeConnection("Data Source='" + file + "'; Password='" + Password + "';");
+     SqlCeConnection conn = new SqlCeConnection("Data Source='" + file + "'; Password='" + Password + "';");
      try
      {
-      connX.Open();
-      connX.Close();
+      conn.Open();
+      conn.Close();
 
       return true;
      }

@@ -102,7 +102,7 @@ namespace WellaTec
             this.Controls.Add(this.treeView1);
             this.Menu = this.mainMenu1;
             this.Name = "FileSysDialog";
-            this.Closing += new System.ComponentModel.CancelEventHandler(this.FileDialog_Closing);
+            this.Closing += new System.ComponentModel.CancelEventHandler(this.FileSysDialog_Closing);
             this.ResumeLayout(false);
 
 		}
@@ -211,7 +211,7 @@ namespace WellaTec
 			}
 		}
 
-		private void FileDialog_Closing(object sender, CancelEventArgs e)
+		private void FileSysDialog_Closing(object sender, CancelEventArgs e)
 		{
 			if (this.DialogResult == DialogResult.OK)
 			{

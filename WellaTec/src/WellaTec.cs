@@ -312,8 +312,8 @@ namespace WellaTec
             try
             {
                 // Triggered event: Show the ticker window
-                String sValue1 = Registry.GetString(Registry.RootKey.LocalMachine, App.EventKey, "ShowTicker");
-                if (sValue1 == "true")
+                String sShowTicker = Registry.GetString(Registry.RootKey.LocalMachine, App.EventKey, "ShowTicker");
+                if (sShowTicker == "true")
                 {
                     this.Show();
 
@@ -339,8 +339,8 @@ namespace WellaTec
                     }
 
                     // Triggered event: Ticker Feed Changed
-                    String sValue2 = Registry.GetString(Registry.RootKey.LocalMachine, App.EventKey, "TickerFeedChanged");
-                    if (sValue2 == "true")
+                    String sFeedChanged = Registry.GetString(Registry.RootKey.LocalMachine, App.EventKey, "TickerFeedChanged");
+                    if (sFeedChanged == "true")
                     {
                         Ticker_Reload("N");
 
@@ -349,8 +349,8 @@ namespace WellaTec
                     }
 
                     // Triggered event: Ticker Feed Data Changed
-                    String sValue3 = Registry.GetString(Registry.RootKey.LocalMachine, App.EventKey, "TickerFeedDataChanged");
-                    if (sValue3 == "true")
+                    String sFeedDataChanged = Registry.GetString(Registry.RootKey.LocalMachine, App.EventKey, "TickerFeedDataChanged");
+                    if (sFeedDataChanged == "true")
                     {
                         Ticker_Reload(string.Empty);
 
@@ -360,8 +360,8 @@ namespace WellaTec
                 }
 
                 // Triggered event: Ticker Speed Changed
-                String sValue4 = Registry.GetString(Registry.RootKey.LocalMachine, App.EventKey, "TickerSpeedChanged");
-                if (sValue4 == "true")
+                String sSpeedChanged = Registry.GetString(Registry.RootKey.LocalMachine, App.EventKey, "TickerSpeedChanged");
+                if (sSpeedChanged == "true")
                 {
                     // Load new speed
                     try
@@ -380,8 +380,8 @@ namespace WellaTec
                 }
 
                 // Triggered event: Ticker Refresh Changed
-                String sValue5 = Registry.GetString(Registry.RootKey.LocalMachine, App.EventKey, "TickerRefreshChanged");
-                if (sValue5 == "true")
+                String sRefreshChanged = Registry.GetString(Registry.RootKey.LocalMachine, App.EventKey, "TickerRefreshChanged");
+                if (sRefreshChanged == "true")
                 {
                     // Load RF Settings
                     App.GetSettings();
@@ -392,8 +392,8 @@ namespace WellaTec
                 }
 
                 // Triggered event: Ticker Data Source Changed
-                String sValue6 = Registry.GetString(Registry.RootKey.LocalMachine, App.EventKey, "TickerDataSourceChanged");
-                if (sValue6 == "true")
+                String sDataSourceChanged = Registry.GetString(Registry.RootKey.LocalMachine, App.EventKey, "TickerDataSourceChanged");
+                if (sDataSourceChanged == "true")
                 {
                     err++;
 
@@ -650,14 +650,14 @@ namespace WellaTec
                     return null;
                 }
             }
-            catch (SqlCeException r)
+            catch (SqlCeException ex)
             {
-                if (r.NativeError == 25046)
+                if (ex.NativeError == 25046)
                 {
                     // Database not found 
                     MessageBox.Show("Database not found. Please check your database settings.", App.Name);
                 }
-                else if (r.NativeError == 25017)
+                else if (ex.NativeError == 25017)
                 {
                     // Database is corrupted
                     MessageBox.Show("Database is corrupted. Please create a new database.", App.Name);
@@ -702,10 +702,10 @@ namespace WellaTec
                         {
                             for (int i = 0; i < nodeList.Count; i++) 
                             {
-                                string feedTitle = App.XMLDecode(nodeList[i].ChildNodes[0].InnerText);
-                                TextSize = g.MeasureString(feedTitle, this.Font);
+                                string adTitle = App.XMLDecode(nodeList[i].ChildNodes[0].InnerText);
+                                TextSize = g.MeasureString(adTitle, this.Font);
                                 RectangleF rect = new RectangleF(0, 0, TextSize.Width, TextSize.Height);
-                                links[i] = new Link(App.XMLDecode(nodeList[i].ChildNodes[0].InnerText),
+                                links[i] = new Link(adTitle,
                                     nodeList[i].Attributes["id"].Value, rect);
                             }
                         }
