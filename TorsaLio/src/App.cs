@@ -363,7 +363,7 @@ namespace TorsaLio
 				XmlNode titleNode = xn.SelectSingleNode("title");
 				XmlNode linkNode = xn.SelectSingleNode("link");
 				XmlNode descriptionNode = xn.SelectSingleNode("description");
-				XmlNode pubdateNode2 = xn.SelectSingleNode("pubDate");
+				XmlNode itemDateNode = xn.SelectSingleNode("pubDate");
 				XmlNode sourceNode = xn.SelectSingleNode("source");
 				XmlNode enclosureNode = xn.SelectSingleNode("enclosure");
 
@@ -379,9 +379,9 @@ namespace TorsaLio
 				{
 					description = descriptionNode.InnerText.Trim();
 				}
-				if (pubdateNode2 != null)
+				if (itemDateNode != null)
 				{
-					pubdate = pubdateNode2.InnerText.Trim();
+					pubdate = itemDateNode.InnerText.Trim();
 				}
 				else
 				{
@@ -478,26 +478,26 @@ namespace TorsaLio
 				}
 				XmlNode summaryNode = xn.SelectSingleNode("atom:summary", nsmgr);
 				XmlNode contentNode = xn.SelectSingleNode("atom:content", nsmgr);
-				XmlNode pubDateNode2 = null;
+				XmlNode entryDateNode = null;
 
 				// only get this to the first time around
 				if (name == String.Empty)
 				{
 					name = "updated";
-					pubDateNode2 = xn.SelectSingleNode("atom:updated", nsmgr);
-					if (pubDateNode2 == null)
+					entryDateNode = xn.SelectSingleNode("atom:updated", nsmgr);
+					if (entryDateNode == null)
 					{
 						name = "modified";
-						pubDateNode2 = xn.SelectSingleNode("atom:modified", nsmgr);
-						if (pubDateNode2 == null)
+						entryDateNode = xn.SelectSingleNode("atom:modified", nsmgr);
+						if (entryDateNode == null)
 						{
 							name = "published";
-							pubDateNode2 = xn.SelectSingleNode("atom:published", nsmgr);
-							if (pubDateNode2 == null)
+							entryDateNode = xn.SelectSingleNode("atom:published", nsmgr);
+							if (entryDateNode == null)
 							{
 								name = "issued";
-								pubDateNode2 = xn.SelectSingleNode("atom:issued", nsmgr);
-								if (pubDateNode2 == null)
+								entryDateNode = xn.SelectSingleNode("atom:issued", nsmgr);
+								if (entryDateNode == null)
 								{
 									name = "none";
 								}
@@ -510,16 +510,16 @@ namespace TorsaLio
 					switch (name)
 					{
 						case "updated":
-							pubDateNode2 = xn.SelectSingleNode("atom:updated", nsmgr);
+							entryDateNode = xn.SelectSingleNode("atom:updated", nsmgr);
 							break;
 						case "modified":
-							pubDateNode2 = xn.SelectSingleNode("atom:modified", nsmgr);
+							entryDateNode = xn.SelectSingleNode("atom:modified", nsmgr);
 							break;
 						case "published":
-							pubDateNode2 = xn.SelectSingleNode("atom:published", nsmgr);
+							entryDateNode = xn.SelectSingleNode("atom:published", nsmgr);
 							break;
 						case "issued":
-							pubDateNode2 = xn.SelectSingleNode("atom:issued", nsmgr);
+							entryDateNode = xn.SelectSingleNode("atom:issued", nsmgr);
 							break;
 					}
 				}
@@ -543,9 +543,9 @@ namespace TorsaLio
 				{
 					content = contentNode.InnerText.Trim();
 				}
-				if (pubDateNode2 != null)
+				if (entryDateNode != null)
 				{
-					pubdate = pubDateNode2.InnerText.Trim();
+					pubdate = entryDateNode.InnerText.Trim();
 				}
 				else
 				{
@@ -553,10 +553,10 @@ namespace TorsaLio
 				}
 				if (sourceNode != null)
 				{
-					XmlNode sourceNode2 = sourceNode.SelectSingleNode("atom:title", nsmgr);
-					if (sourceNode2 != null)
+					XmlNode sourceTitleNode = sourceNode.SelectSingleNode("atom:title", nsmgr);
+					if (sourceTitleNode != null)
 					{
-						source = sourceNode2.InnerText.Trim();
+						source = sourceTitleNode.InnerText.Trim();
 					}
 				}
 
@@ -640,7 +640,7 @@ namespace TorsaLio
 				XmlNode titleNode = xn.SelectSingleNode("rss:title", nsmgr);
 				XmlNode linkNode = xn.SelectSingleNode("rss:link", nsmgr);
 				XmlNode descriptionNode = xn.SelectSingleNode("rss:description", nsmgr);
-				XmlNode pubdateNode2 = xn.SelectSingleNode("dc:date", nsmgr);
+				XmlNode itemDateNode = xn.SelectSingleNode("dc:date", nsmgr);
 				XmlNode sourceNode = xn.SelectSingleNode("dc:source", nsmgr);
 
 				if (titleNode != null)
@@ -655,9 +655,9 @@ namespace TorsaLio
 				{
 					description = descriptionNode.InnerText.Trim();
 				}
-				if (pubdateNode2 != null)
+				if (itemDateNode != null)
 				{
-					pubdate = pubdateNode2.InnerText.Trim();
+					pubdate = itemDateNode.InnerText.Trim();
 				}
 				else
 				{
